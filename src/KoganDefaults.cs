@@ -1,6 +1,5 @@
 using System.Globalization;
 using Nop.Core.Caching;
-using Nop.Core.ComponentModel;
 
 namespace MelveVo.Plugin.Marketplace.Kogan;
 
@@ -26,6 +25,11 @@ public class KoganDefaults
     /// </summary>
     public static string ConfigurationRouteName => "Plugin.BrideTix.Marketplace.Kogan.Configure";
 
+    /// <summary>
+    /// Name the plugin gives itself on the records it creates
+    /// </summary>
+    public static string PluginName => "Kogan.com";
+
     #endregion
 
     #region Schedule tasks
@@ -33,22 +37,22 @@ public class KoganDefaults
     /// <summary>
     /// Import orders schedule task (type, system name, default period in seconds)
     /// </summary>
-    public static (string Type, string Name, int Period) ImportOrdersTask => ($"[{SystemName}] ImportOrdersTask", "BrideTix.Marketplace.Kogan.ImportOrdersTask", 600);
+    public static (string Type, string Name, int Period) ImportOrdersTask => ($"MelveVo.Plugin.Marketplace.Kogan.Services.ImportOrdersTask, MelveVo.Plugin.Marketplace.Kogan", "BrideTix.Marketplace.Kogan.ImportOrdersTask", 600);
 
     /// <summary>
     /// Send shipments schedule task
     /// </summary>
-    public static (string Type, string Name, int Period) SendShipmentsTask => ($"[{SystemName}] SendShipmentsTask", "BrideTix.Marketplace.Kogan.SendShipmentsTask", 600);
+    public static (string Type, string Name, int Period) SendShipmentsTask => ($"MelveVo.Plugin.Marketplace.Kogan.Services.SendShipmentsTask, MelveVo.Plugin.Marketplace.Kogan", "BrideTix.Marketplace.Kogan.SendShipmentsTask", 600);
 
     /// <summary>
     /// Upload listings schedule task
     /// </summary>
-    public static (string Type, string Name, int Period) UploadListingsTask => ($"[{SystemName}] UploadListingsTask", "BrideTix.Marketplace.Kogan.UploadListingsTask", 1800);
+    public static (string Type, string Name, int Period) UploadListingsTask => ($"MelveVo.Plugin.Marketplace.Kogan.Services.UploadListingsTask, MelveVo.Plugin.Marketplace.Kogan", "BrideTix.Marketplace.Kogan.UploadListingsTask", 1800);
 
     /// <summary>
     /// Sync stock and prices schedule task
     /// </summary>
-    public static (string Type, string Name, int Period) SyncPriceStockTask => ($"[{SystemName}] SyncPriceStockTask", "BrideTix.Marketplace.Kogan.SyncPriceStockTask", 900);
+    public static (string Type, string Name, int Period) SyncPriceStockTask => ($"MelveVo.Plugin.Marketplace.Kogan.Services.SyncPriceStockTask, MelveVo.Plugin.Marketplace.Kogan", "BrideTix.Marketplace.Kogan.SyncPriceStockTask", 900);
 
     #endregion
 
@@ -122,6 +126,26 @@ public class KoganDefaults
     /// Header carrying the seller token on every request
     /// </summary>
     public static string SellerTokenHeader => "X-Kogan-SellerToken";
+
+    /// <summary>
+    /// Accept header value of API requests
+    /// </summary>
+    public static string HeaderApplicationJson => "application/json";
+
+    /// <summary>
+    /// Content type of request bodies
+    /// </summary>
+    public static string ContentTypeJson => "application/json";
+
+    /// <summary>
+    /// Date format of the orders API
+    /// </summary>
+    public static string DateFormat => "yyyy-MM-dd'T'HH:mm:ss'Z'";
+
+    /// <summary>
+    /// Date and time format of order notes
+    /// </summary>
+    public static string Timestamp => "yyyy-MM-dd HH:mm";
 
     /// <summary>
     /// User agent sent with API requests
@@ -363,6 +387,16 @@ public class KoganDefaults
     /// Product condition value
     /// </summary>
     public static string ProductCondition => "New";
+
+    /// <summary>
+    /// Prefix of the saved Kogan category identifiers
+    /// </summary>
+    public static string ProductCategoryLevelIdPrefix => "K";
+
+    /// <summary>
+    /// Pattern of the product location
+    /// </summary>
+    public static string ProductLocationRegex => "^[A-Za-z][A-Za-z .,'-]{1,99}$";
 
     /// <summary>
     /// Physical item kind value
@@ -626,7 +660,7 @@ public class KoganDefaults
     /// <summary>
     /// Cache key for the remote category list
     /// </summary>
-    public static CacheKey CategoriesCacheKey => new("Nop.plugin.bridetix.kogan.categories");
+    public static CacheKey CategoriesCacheKey => new("Nop.plugin.bridetix.kogan.categories.{0}.{1}");
 
     /// <summary>
     /// Prefix of the plugin cache keys
@@ -650,6 +684,16 @@ public class KoganDefaults
     #endregion
 
     #region UI blocks
+
+    /// <summary>
+    /// Path of the plugin's admin views that the host renders from the plugin folder
+    /// </summary>
+    public static string StorefrontViewPath => "~/Plugins/MelveVo.Kogan/Views/";
+
+    /// <summary>
+    /// Path of the view of the Kogan panel on the product edit page
+    /// </summary>
+    public static string ProductPanelViewPath => "~/Plugins/MelveVo.Kogan/Views/ProductPanel.cshtml";
 
     /// <summary>
     /// Gets the name of the setting that hides the general block on a store setup details screen

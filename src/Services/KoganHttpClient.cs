@@ -28,7 +28,7 @@ public class KoganHttpClient
         FloatParseHandling = FloatParseHandling.Decimal
     };
 
-    protected readonly ZENDATRALogger _zendatraLogger;
+    protected readonly FNSLogger _zendatraLogger;
     protected readonly HttpClient _httpClient;
     protected readonly ISettingService _settingService;
 
@@ -38,7 +38,7 @@ public class KoganHttpClient
 
     #region Ctor
 
-    public KoganHttpClient(ZENDATRALogger zendatraLogger,
+    public KoganHttpClient(FNSLogger zendatraLogger,
         HttpClient httpClient,
         ISettingService settingService)
     {
@@ -349,14 +349,14 @@ public class KoganHttpClient
         IList<string>? skus = null,
         string? cursor = null,
         int size = 200,
-        bool detail = true)
+        bool includeListingDetails = true)
     {
         var query = new List<KeyValuePair<string, string>>
         {
             new("size", Math.Clamp(size, 1, KoganDefaults.ProductsPageSize).ToString(CultureInfo.InvariantCulture))
         };
 
-        if (detail)
+        if (includeListingDetails)
             query.Add(new KeyValuePair<string, string>("detail", "true"));
 
         foreach (var sku in skus ?? new List<string>())

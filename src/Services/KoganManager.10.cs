@@ -8,7 +8,6 @@ using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
 using Nop.Services.Helpers;
 using Nop.Services.Orders;
-using Nop.Services.ExportImport;
 using MelveVo.Plugin.Marketplace.Kogan.Api;
 using MelveVo.Plugin.Marketplace.Kogan.Domain;
 
@@ -97,29 +96,29 @@ public partial class KoganManager
                     {
                         await _orderProcessingService.CancelOrderAsync(order, true);
                         notes.Add("This order was canceled on Kogan and has been canceled from nopCommerce.");
-                        await _logService.LogAsync(account, KoganLogType.OrderCancellation, KoganLogLevel.LogInformation,
+                        await _logService.LogAsync(account, KoganLogType.OrderCancellation, KoganLogLevel.Information,
                             $"Kogan order {record.OrderLabel} canceled nopCommerce order {order.CustomOrderNumber}.",
-                            shortMessage: null,
+                            details: null,
                             orderId: order.Id,
-                            koganOrderId: record.KoganOrderId);
+                            sku: record.KoganOrderId);
                     }
                     catch (Exception exception)
                     {
                         notes.Add($"Failed to automatically cancel the nopCommerce order: {exception.Message}");
-                        await _logService.LogAsync(account, KoganLogType.OrderCancellation, KoganLogLevel.LogError,
+                        await _logService.LogAsync(account, KoganLogType.OrderCancellation, KoganLogLevel.Error,
                             $"Failed to cancel nopCommerce order {order.CustomOrderNumber} for Kogan order {record.OrderLabel}: {exception.Message}",
                             exception.ToString(),
                             orderId: order.Id,
-                            koganOrderId: record.KoganOrderId);
+                            sku: record.KoganOrderId);
                     }
                 }
                 else
                 {
                     notes.Add("This order was canceled on Kogan, but the nopCommerce order may already have been shipped or canceled.");
-                    await _logService.LogAsync(account, KoganLogType.OrderCancellation, KoganLogLevel.LogError,
+                    await _logService.LogAsync(account, KoganLogType.OrderCancellation, KoganLogLevel.Error,
                         $"Kogan order {record.OrderLabel} was canceled, but nopCommerce order {order.CustomOrderNumber} may already have been shipped or canceled.",
                         orderId: order.Id,
-                        koganOrderId: record.KoganOrderId);
+                        sku: record.KoganOrderId);
                 }
             }
             else if (allDispatched && !allCancelled)
@@ -135,10 +134,10 @@ public partial class KoganManager
                     order.OrderStatus = OrderStatus.Complete;
                     await _orderService.UpdateOrderAsync(order);
                     notes.Add("All items were shipped on Kogan, and the nopCommerce order status has been updated.");
-                    await _logService.LogAsync(account, KoganLogType.OrderShipment, KoganLogLevel.LogInformation,
+                    await _logService.LogAsync(account, KoganLogType.OrderShipment, KoganLogLevel.Information,
                         $"All order items have shipped for {record.OrderLabel} hence updated nopCommerce order {order.CustomOrderNumber} to OrderStatus = Complete; ShippingStatus = Shipped.",
                         orderId: order.Id,
-                        koganOrderId: record.KoganOrderId);
+                        sku: record.KoganOrderId);
                 }
             }
 

@@ -27,12 +27,10 @@ using Nop.Services.Directory;
 using Nop.Services.Logging;
 using Nop.Services.Messages;
 using Nop.Services.Orders;
-using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Services.Shipping;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
-using Nop.Services.Vendors;
 
 namespace MelveVo.Plugin.Marketplace.Kogan.Services;
 

@@ -46,7 +46,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
 
             await AddOrderNoteAsync(order.Id,
                 $"Kogan order {koganOrder.OrderLabel} is cancelled in Nop but not cancelled on Kogan.");
-            await _logService.LogAsync(account, KoganLogType.Orders, KoganLogLevel.Warning,
+            await _logService.LogAsync(account, KoganLogType.OrderCancellation, KoganLogLevel.Warning,
                 $"Nop order {order.CustomOrderNumber}: Kogan order {koganOrder.OrderLabel} is cancelled in Nop but not cancelled on Kogan.",
                 null, order.Id, 0, koganOrder.KoganOrderId);
         }
@@ -69,8 +69,8 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
                 var order = await _orderService.GetOrderByIdAsync(record.OrderId);
                 if (order != null)
                 {
-                    await DeleteAddressIfOrphanedAsync(order.BillingAddressId);
-                    await DeleteAddressIfOrphanedAsync(order.ShippingAddressId);
+                    await RemoveAddressPersonalDataAsync(order.BillingAddressId);
+                    await RemoveAddressPersonalDataAsync(order.ShippingAddressId);
                 }
 
                 record.PiiDeletedOnUtc = DateTime.UtcNow;
@@ -189,7 +189,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
         public virtual async Task<KoganRunResult> SyncPriceStockAsync(int? accountId = null, bool waitForRun = false)
         {
             var result = new KoganRunResult();
-            if (!await d.WaitAsync(waitForRun ? KoganDefaults.ManualRunWait : TimeSpan.Zero))
+            if (!await _cycleLock.WaitAsync(waitForRun ? KoganDefaults.ManualRunWait : TimeSpan.Zero))
             {
                 result.IsBusy = true;
                 return result;
@@ -211,7 +211,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
                 {
                     try
                     {
-                        await SyncAccountPriceStockAsync(account, null, Math.Max(1, settings.PriceStockPerRun), false, result);
+                        await SyncPriceStockAsync(account, result, null, false, Math.Max(1, settings.PriceStockPerRun));
                     }
                     catch (Exception exception)
                     {
@@ -223,7 +223,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
             }
             finally
             {
-                d.Release();
+                _cycleLock.Release();
             }
 
             return result;

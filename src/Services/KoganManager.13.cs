@@ -15,11 +15,11 @@ public partial class KoganManager
 {
     #region Fields
 
-    private static readonly SemaphoreSlim _pollingLock = new(1, 1);
-    private static readonly ConcurrentDictionary<int, bool> _accountRunMarks = new();
-    private static readonly SemaphoreSlim _licenseLock = new(1, 1);
+    private static readonly SemaphoreSlim c = new(1, 1);
+    private static readonly ConcurrentDictionary<int, bool> ReducedBatchAccounts = new();
+    private static readonly SemaphoreSlim a = new(1, 1);
     private static readonly SemaphoreSlim _cycleLock = new(1, 1);
-    private static readonly ConcurrentDictionary<int, DateTime> _orderPollingMarks = new();
+    private static readonly ConcurrentDictionary<int, DateTime> LastCurrencyWarningAt = new();
     private static readonly SemaphoreSlim _shipmentCycleLock = new(1, 1);
 
     #endregion
@@ -60,7 +60,7 @@ public partial class KoganManager
                 if (!account.UploadPrices && !account.UploadStock)
                     result.Errors.Add($"{account.Name}: price and stock synchronization isn't enabled for this account.");
                 else
-                    await SyncAccountPriceStockAsync(account, groupListings, groupListings.Count, true, result);
+                    await SyncPriceStockAsync(account, result, groupListings, true, groupListings.Count);
             }
         }
         finally
@@ -71,7 +71,7 @@ public partial class KoganManager
         return result;
     }
 
-    protected virtual async Task FailShipmentAsync(KoganOrder record, string error, bool needsFix)
+    protected virtual async Task FailShipmentAsync(KoganOrder record, string error, bool needsFix = false)
     {
         var settings = await LoadSettingsAsync();
         record.ShipmentAttempts++;
@@ -156,7 +156,7 @@ public partial class KoganManager
                         result.Processed++;
                         try
                         {
-                            var (sent, error) = await SendOrderShipmentsAsync(account, record);
+                            var (sent, error) = await SendShipmentsAsync(record, account);
                             if (!string.IsNullOrEmpty(error))
                                 result.Failed++;
                             else if (sent > 0)
@@ -168,14 +168,14 @@ public partial class KoganManager
                         {
                             result.Failed++;
                             await FailShipmentAsync(record, exception.Message, false);
-                            await _logService.LogAsync(account, KoganLogType.Shipment, KoganLogLevel.Error, $"Sending shipments for order '{record.OrderLabel}' failed: {exception.Message}", exception.ToString(), record.OrderId, 0, record.KoganOrderId);
+                            await _logService.LogAsync(account, KoganLogType.OrderShipment, KoganLogLevel.Error, $"Sending shipments for order '{record.OrderLabel}' failed: {exception.Message}", exception.ToString(), record.OrderId, 0, record.KoganOrderId);
                         }
                     }
                 }
                 catch (Exception exception)
                 {
                     result.Errors.Add($"{account.Name}: {exception.Message}");
-                    await _logService.LogAsync(account, KoganLogType.Shipment, KoganLogLevel.Error, $"Sending shipments for account '{account.Name}' failed: {exception.Message}", exception.ToString(), 0, 0, null);
+                    await _logService.LogAsync(account, KoganLogType.OrderShipment, KoganLogLevel.Error, $"Sending shipments for account '{account.Name}' failed: {exception.Message}", exception.ToString(), 0, 0, null);
                 }
             }
         }
@@ -226,7 +226,7 @@ public partial class KoganManager
                 record.ShipmentAttempts = 0;
                 try
                 {
-                    var (sent, error) = await SendOrderShipmentsAsync(account, record);
+                    var (sent, error) = await SendShipmentsAsync(record, account);
                     if (!string.IsNullOrEmpty(error))
                     {
                         result.Failed++;

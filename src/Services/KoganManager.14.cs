@@ -15,17 +15,12 @@ using Nop.Core.Domain.Stores;
 using Nop.Services.Catalog;
 using Nop.Services.Configuration;
 using Nop.Services.Directory;
-using Nop.Services.Discounts;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Media;
-using Nop.Services.Payments;
 using Nop.Services.Stores;
 using MelveVo.Plugin.Marketplace.Kogan.Domain;
-using MelveVo.Plugin.Marketplace.Kogan.Domain.Requests;
-using MelveVo.Plugin.Marketplace.Kogan.Domain.Requests.ProductData;
 using Nop.Core.Caching;
-using Nop.Services.Attributes;
 using Nop.Services.Helpers;
 
 namespace MelveVo.Plugin.Marketplace.Kogan.Services

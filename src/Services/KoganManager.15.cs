@@ -57,9 +57,9 @@ public partial class KoganManager
             if (!shipmentLines.Any())
             {
                 await _genericAttributeService.SaveAttributeAsync(shipment, KoganDefaults.ShipmentSentAttribute, "(empty)");
-                await _logService.LogAsync(account, KoganLogType.Shipment, KoganLogLevel.Warning,
+                await _logService.LogAsync(account, KoganLogType.OrderShipment, KoganLogLevel.Warning,
                     $"Shipment {shipment.Id} of order {order.CustomOrderNumber} has no items to transfer to Kogan, marking as sent.",
-                    orderId: order.Id, koganOrderId: record.KoganOrderId);
+                    orderId: order.Id, sku: record.KoganOrderId);
 
                 continue;
             }
@@ -69,9 +69,9 @@ public partial class KoganManager
             {
                 trackingMissing = true;
                 await AddOrderNoteAsync(order.Id, $"Kogan: tracking number is missing for shipment {shipment.Id} - fulfillment postponed.");
-                await _logService.LogAsync(account, KoganLogType.Shipment, KoganLogLevel.Warning,
+                await _logService.LogAsync(account, KoganLogType.OrderShipment, KoganLogLevel.Warning,
                     $"Shipment {shipment.Id} of order {order.CustomOrderNumber} has no tracking number. It will be included in the next attempt.",
-                    orderId: order.Id, koganOrderId: record.KoganOrderId);
+                    orderId: order.Id, sku: record.KoganOrderId);
 
                 continue;
             }
@@ -86,11 +86,12 @@ public partial class KoganManager
                     Id = record.KoganOrderId,
                     Items = shipmentLines.Select(line => new ItemTracking
                     {
-                        Id = line.Item.KoganItemId,
-                        Carrier = carrier,
-                        ShippedDate = shippedDate,
+                        OrderItemId = line.Item.KoganOrderItemId,
+                        SellerSku = line.Item.SellerSku,
+                        ShippingCarrier = carrier,
+                        ShippedDateUtc = shippedDate,
                         TrackingNumber = trackingNumber,
-                        Quantities = [new ItemQuantity { Quantity = line.Quantity }]
+                        Quantity = line.Quantity
                     }).ToList()
                 }
             };
@@ -100,9 +101,9 @@ public partial class KoganManager
             if (!response.IsSuccess)
             {
                 var error = $"Shipment {shipment.Id}: {response.Error}";
-                await _logService.LogAsync(account, KoganLogType.Shipment, KoganLogLevel.Error,
+                await _logService.LogAsync(account, KoganLogType.OrderShipment, KoganLogLevel.Error,
                     $"Kogan: shipment {shipment.Id} of order {order.CustomOrderNumber} failed: {response.Error}",
-                    response.FormatDetails(), orderId: order.Id, koganOrderId: record.KoganOrderId);
+                    response.FormatDetails(), orderId: order.Id, sku: record.KoganOrderId);
                 await FailShipmentAsync(record, error);
 
                 return (sentCount, error);
@@ -118,7 +119,7 @@ public partial class KoganManager
                 if (final == null || (final.IsSuccess && KoganHttpClient.IsPending(final.Data)))
                 {
                     var error = $"Shipment {shipment.Id}: the fulfillment task {pendingTask} is still pending.";
-                    await _logService.LogAsync(account, KoganLogType.Shipment, KoganLogLevel.Warning, error, details, orderId: order.Id, koganOrderId: record.KoganOrderId);
+                    await _logService.LogAsync(account, KoganLogType.OrderShipment, KoganLogLevel.Warning, error, details, orderId: order.Id, sku: record.KoganOrderId);
                     await FailShipmentAsync(record, error);
 
                     return (sentCount, error);
@@ -129,7 +130,7 @@ public partial class KoganManager
                 if (!final.IsSuccess)
                 {
                     var error = $"Shipment {shipment.Id}: {final.Error}";
-                    await _logService.LogAsync(account, KoganLogType.Shipment, KoganLogLevel.Error, error, details, orderId: order.Id, koganOrderId: record.KoganOrderId);
+                    await _logService.LogAsync(account, KoganLogType.OrderShipment, KoganLogLevel.Error, error, details, orderId: order.Id, sku: record.KoganOrderId);
                     await FailShipmentAsync(record, error);
 
                     return (sentCount, error);
@@ -141,9 +142,9 @@ public partial class KoganManager
             if (string.Equals(result.Status, KoganDefaults.StatusFailed, StringComparison.InvariantCultureIgnoreCase))
             {
                 var error = $"Shipment {shipment.Id} failed: {result.Error}";
-                await _logService.LogAsync(account, KoganLogType.Shipment, KoganLogLevel.Error,
+                await _logService.LogAsync(account, KoganLogType.OrderShipment, KoganLogLevel.Error,
                     $"Kogan: shipment {shipment.Id} of order {order.CustomOrderNumber} failed: {result.Error}",
-                    details, orderId: order.Id, koganOrderId: record.KoganOrderId);
+                    details, orderId: order.Id, sku: record.KoganOrderId);
                 await FailShipmentAsync(record, error);
 
                 return (sentCount, error);
@@ -154,7 +155,7 @@ public partial class KoganManager
 
             foreach (var line in shipmentLines)
             {
-                var outcome = lines.FirstOrDefault(item => item.ItemId == line.Item.KoganItemId);
+                var outcome = lines.FirstOrDefault(item => item.Id == line.Item.KoganOrderItemId);
 
                 if (string.Equals(outcome?.Result, KoganDefaults.FulfillmentSuccess, StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -170,9 +171,9 @@ public partial class KoganManager
             if (failures.Any())
             {
                 var error = $"Shipment {shipment.Id}: {string.Join("; ", failures.Select(failure => $"{failure.Item.SellerSku}: {failure.Error.ErrorCode} - {failure.Error.Message}"))}";
-                await _logService.LogAsync(account, KoganLogType.Shipment, KoganLogLevel.Error,
+                await _logService.LogAsync(account, KoganLogType.OrderShipment, KoganLogLevel.Error,
                     $"Kogan: shipment {shipment.Id} of order {order.CustomOrderNumber} failed: {error}",
-                    details, orderId: order.Id, koganOrderId: record.KoganOrderId);
+                    details, orderId: order.Id, sku: record.KoganOrderId);
 
                 if (failures.Any(failure => KoganDefaults.OrderClosedErrors.Contains(failure.Error.ErrorCode)))
                 {
@@ -194,9 +195,9 @@ public partial class KoganManager
             sentCount++;
 
             await AddOrderNoteAsync(order.Id, $"Shipment {shipment.Id}: carrier '{carrier}', tracking number '{trackingNumber}' submitted to Kogan.");
-            await _logService.LogAsync(account, KoganLogType.Shipment, KoganLogLevel.Info,
+            await _logService.LogAsync(account, KoganLogType.OrderShipment, KoganLogLevel.Information,
                 $"Kogan: shipment {shipment.Id} of order {order.CustomOrderNumber} submitted (carrier '{carrier}', tracking number '{trackingNumber}', items: {shipmentLines.Sum(line => line.Quantity)}).",
-                details, orderId: order.Id, koganOrderId: record.KoganOrderId);
+                details, orderId: order.Id, sku: record.KoganOrderId);
         }
 
         record.ShipmentStatus = items.Any() && items.All(item => item.QuantitySent + item.QuantityCancelled >= item.Quantity)

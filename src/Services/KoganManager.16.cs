@@ -145,7 +145,7 @@ public partial class KoganManager
         }
 
         if (updated > 0 || failed > 0)
-            await _logService.LogAsync(account, KoganLogType.PriceStock, KoganLogLevel.Success,
+            await _logService.LogAsync(account, KoganLogType.PriceStock, KoganLogLevel.Information,
                 string.Format(CultureInfo.InvariantCulture,
                     "Price/stock run complete: {0} updated, {1} failed.", updated, failed));
     }

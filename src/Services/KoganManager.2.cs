@@ -17,8 +17,6 @@ using Nop.Services.Logging;
 using Nop.Services.Media;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
-using Nop.Services.Seo;
-using Nop.Services.Shipping.Tracking;
 
 namespace MelveVo.Plugin.Marketplace.Kogan.Services
 {
@@ -39,7 +37,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
             if (!KoganAccountService.HasCredentials(account))
                 return ("Enter the Kogan seller credentials before testing the connection.", null);
 
-            var productsResponse = await _koganHttpClient.GetProductsAsync(account, page: 1, includeListingDetails: false);
+            var productsResponse = await _koganHttpClient.GetProductsAsync(account, includeListingDetails: false);
             if (!productsResponse.IsSuccess)
             {
                 await _logService.LogAsync(account, KoganLogType.Connection, KoganLogLevel.Error,
@@ -69,7 +67,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
                 await _accountService.UpdateAccountAsync(account);
 
             var connectionWarning = warnings.Any() ? string.Join(' ', warnings) : null;
-            await _logService.LogAsync(account, KoganLogType.Connection, string.IsNullOrEmpty(connectionWarning) ? KoganLogLevel.Info : KoganLogLevel.Warning,
+            await _logService.LogAsync(account, KoganLogType.Connection, string.IsNullOrEmpty(connectionWarning) ? KoganLogLevel.Information : KoganLogLevel.Warning,
                 $"Connected to {store.DisplayName} ({(account.UseTestEnvironment ? "test" : "live")} environment), seller ID {account.SellerId?.Trim()} {account.ConnectionInfo}" +
                     (string.IsNullOrEmpty(connectionWarning) ? string.Empty : " " + connectionWarning),
                 productsResponse.FormatDetails());

@@ -72,7 +72,7 @@ public partial class KoganManager
             var skuOwner = await _listingService.GetListingBySkuAsync(account.Id, sku);
 
             if (skuOwner is not null)
-                return (null, $"SKU '{sku}' is already used by {DescribeListing(skuOwner)}");
+                return (null, $"SKU '{sku}' is already used by {GetProductLabel(skuOwner)}");
 
             listing = new()
             {
@@ -98,7 +98,7 @@ public partial class KoganManager
             var skuOwner = await _listingService.GetListingBySkuAsync(account.Id, sku);
 
             if (skuOwner is not null && skuOwner.Id != listing.Id)
-                return (null, $"SKU '{sku}' is already used by {DescribeListing(skuOwner)}");
+                return (null, $"SKU '{sku}' is already used by {GetProductLabel(skuOwner)}");
 
             listing.Sku = sku;
             changed = true;
@@ -144,7 +144,7 @@ public partial class KoganManager
         if (combinations.Count == 0)
         {
             var sku = _listingBuilder.GetSku(account, product);
-            var skuError = GetSkuValidationError(sku, account);
+            var skuError = ValidateSkuLength(sku, account);
 
             if (!string.IsNullOrEmpty(skuError))
             {
@@ -170,7 +170,7 @@ public partial class KoganManager
         foreach (var combination in combinations)
         {
             var sku = _listingBuilder.GetSku(account, product, combination);
-            var skuError = GetSkuValidationError(sku, account);
+            var skuError = ValidateSkuLength(sku, account);
 
             if (!string.IsNullOrEmpty(skuError))
             {
@@ -269,7 +269,7 @@ public partial class KoganManager
     /// Records a failure and decides what happens to the listing: back to error state for a
     /// scheduled retry while attempts remain, or abandoned once they're exhausted.
     /// </summary>
-    protected virtual async Task FailListingAsync(KoganAccount account, KoganListing listing, string error, string issues, string details)
+    protected virtual async Task FailListingAsync(KoganAccount account, KoganListing listing, string error, string issues = null, string details = null)
     {
         var settings = await LoadSettingsAsync();
         var maxAttempts = Math.Max(1, settings.MaxAttempts);

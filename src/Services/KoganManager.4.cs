@@ -34,7 +34,7 @@ public partial class KoganManager
         if (fromAdmin)
             await _logService.LogAsync(account, KoganLogType.Listing, KoganLogLevel.Information,
                 $"\"{listing.Sku}\" has been marked as listed on Kogan ({reason}), the next run will update its listing data.",
-                relatedProduct: listing.ProductId, relatedSku: listing.Sku);
+                productId: listing.ProductId, sku: listing.Sku);
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ public partial class KoganManager
 
                 await _logService.LogAsync(account, KoganLogType.Listing, KoganLogLevel.Warning,
                     $"\"{listing.Sku}\" already existed on Kogan, it has been linked to the existing listing and will be validated against its stock and price.",
-                    relatedProduct: listing.ProductId, relatedSku: listing.Sku);
+                    productId: listing.ProductId, sku: listing.Sku);
             }
         }
 
@@ -127,7 +127,7 @@ public partial class KoganManager
         {
             // The task could not be retrieved, so the listings cannot be assumed to be accepted
             if (response.StatusCode is 200 or 500)
-                b[account.Id] = true;
+                ReducedBatchAccounts[account.Id] = true;
 
             var missing = response.StatusCode == TaskNotFound;
             var error = missing
@@ -148,7 +148,7 @@ public partial class KoganManager
             return;
         }
 
-        b.TryRemove(account.Id, out _);
+        ReducedBatchAccounts.TryRemove(account.Id, out _);
 
         var errors = response.Data.Body?.Errors ?? [];
         var warnings = response.Data.Body?.Warnings ?? [];
@@ -195,7 +195,7 @@ public partial class KoganManager
                     warningCount++;
                     await _logService.LogAsync(account, KoganLogType.Listing, KoganLogLevel.Warning,
                         $"\"{listing.Sku}\", listing was submitted with validation warnings:{Environment.NewLine}{string.Join(Environment.NewLine, listingWarnings.Select(warning => FlattenMessages(warning.Warnings)))}",
-                        details, relatedProduct: listing.ProductId, relatedSku: listing.Sku);
+                        details, productId: listing.ProductId, sku: listing.Sku);
                 }
 
                 if (wasDisabled)
@@ -205,14 +205,14 @@ public partial class KoganManager
                     else
                         await _logService.LogAsync(account, KoganLogType.Listing, KoganLogLevel.Warning,
                             $"\"{listing.Sku}\" is currently disabled on Kogan, the account is not set to be allowed to automatically disable products so a product disabled intentionally will not be automatically reenabled.",
-                            relatedProduct: listing.ProductId, relatedSku: listing.Sku);
+                            productId: listing.ProductId, sku: listing.Sku);
                 }
             }
         }
 
         await _logService.LogAsync(account, KoganLogType.Listing, failedCount > 0 ? KoganLogLevel.Information : KoganLogLevel.Debug,
             $"Submission{(string.IsNullOrEmpty(taskId) ? string.Empty : " task " + taskId)} has completed, {listings.Count - failedCount} of {listings.Count} listings were processed successfully, {failedCount} failed and {warningCount} submitted with warnings.",
-            details, relatedSku: taskId);
+            details, sku: taskId);
     }
 
     /// <summary>
@@ -237,7 +237,7 @@ public partial class KoganManager
         if (!response.IsSuccess)
         {
             if (response.StatusCode == RateLimited)
-                b[account.Id] = true;
+                ReducedBatchAccounts[account.Id] = true;
 
             foreach (var item in batch)
             {
@@ -294,7 +294,7 @@ public partial class KoganManager
             {
                 await _logService.LogAsync(account, KoganLogType.Listing, KoganLogLevel.Warning,
                     $"\"{listing.Sku}\" was submitted using substituted data:{Environment.NewLine}{string.Join(Environment.NewLine, item.Build.Warnings)}",
-                    relatedProduct: listing.ProductId, relatedSku: listing.Sku);
+                    productId: listing.ProductId, sku: listing.Sku);
             }
         }
 
@@ -316,7 +316,7 @@ public partial class KoganManager
             await _logService.LogAsync(account, KoganLogType.Listing, KoganLogLevel.Debug,
                 $"{batch.Count} listings were submitted to Kogan ({(isUpdate ? "update" : "create")}) with task '{taskId}', however the result of the task could not be confirmed."
                 + (task.IsSuccess ? string.Empty : Environment.NewLine + task.Error + "."),
-                details, relatedSku: taskId);
+                details, sku: taskId);
             return;
         }
 

@@ -80,7 +80,7 @@ public partial class KoganManager
                 await _listingService.UpdateListingAsync(listing);
 
                 result.Succeeded++;
-                await _logService.LogAsync(account, KoganLogType.Listing, KoganLogLevel.Info,
+                await _logService.LogAsync(account, KoganLogType.Listing, KoganLogLevel.Information,
                     $"Listing {listing.Sku} delisted from {account.CurrencyCode}.", details, productId: listing.ProductId, sku: listing.Sku);
 
                 if (account.CanDisableProducts)
@@ -167,12 +167,12 @@ public partial class KoganManager
 
                     var limit = Math.Max(1, settings.ListingsPerRun);
                     var changed = await _listingService.GetListingsToUploadAsync(account.Id, DateTime.UtcNow, limit);
-                    await UploadListingRowsAsync(account, changed, false, result);
+                    await ProcessListingsAsync(account, changed, result, false);
 
                     if (changed.Count < limit)
                     {
                         var more = await _listingService.GetChangedListingsAsync(account.Id, limit - changed.Count);
-                        await UploadListingRowsAsync(account, more, false, result);
+                        await ProcessListingsAsync(account, more, result, false);
                     }
 
                     // Re-read statuses of rows whose uploads were accepted long ago.
@@ -271,7 +271,7 @@ public partial class KoganManager
         {
             foreach (var group in await GroupByAccountAsync(listings))
             {
-                await UploadListingRowsAsync(group.Account, group.Listings, true, result);
+                await ProcessListingsAsync(group.Account, group.Listings, result, true);
             }
         }
         finally

@@ -145,7 +145,7 @@ public partial class KoganManager
             string? offset = null;
             for (var page = 1; page <= KoganDefaults.MaxLinkPagesPerClick; page++)
             {
-                var response = await _koganHttpClient.GetProductsAsync(account, api: true, limit: 200, offset: offset);
+                var response = await _koganHttpClient.GetProductsAsync(account, includeListingDetails: true, size: 200, cursor: offset);
                 if (!response.IsSuccess)
                 {
                     error = response.Error;
@@ -185,7 +185,7 @@ public partial class KoganManager
                         continue;
                     }
 
-                    var (product, combination) = await FindProductBySkuAsync(account, sku);
+                    var (product, combination) = await GetProductAsync(account, sku);
                     if (product is null)
                     {
                         unknown++;
@@ -234,7 +234,7 @@ public partial class KoganManager
                     linked++;
                 }
 
-                offset = KoganHttpClient.GetQueryValue(response.Data.Body?.Next, "offset");
+                offset = KoganHttpClient.GetQueryValue(response.Data.Body?.Next, "cursor");
                 if (string.IsNullOrEmpty(offset))
                 {
                     break;
@@ -251,7 +251,7 @@ public partial class KoganManager
             a.Release();
         }
 
-        await _logService.LogAsync(account, KoganLogType.Listing, unknown > 0 ? KoganLogLevel.Warning : KoganLogLevel.Info,
+        await _logService.LogAsync(account, KoganLogType.Listing, unknown > 0 ? KoganLogLevel.Warning : KoganLogLevel.Information,
             $"Spárování: spárováno {linked}, již spárováno {already}, nenalezeno {unknown}.",
             lines.Any() ? string.Join(Environment.NewLine, lines.Take(1000)) : null);
         return (linked, already, unknown, error);

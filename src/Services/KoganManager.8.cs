@@ -41,7 +41,7 @@ public partial class KoganManager
                 return (listingProduct, listing.CombinationId > 0 ? await _productAttributeService.GetProductAttributeCombinationByIdAsync(listing.CombinationId) : null);
         }
 
-        var (matchedProduct, matchedCombination) = await FindProductBySkuAsync(account, sku);
+        var (matchedProduct, matchedCombination) = await GetProductAsync(account, sku);
         if (matchedProduct is not null)
             return (matchedProduct, matchedCombination);
 
@@ -139,7 +139,7 @@ public partial class KoganManager
     }
 
     protected virtual async Task<KoganOrder> SaveOrderRecordAsync(KoganAccount account, KoganOrder record, KoganOrderDto koganOrder,
-        KoganOrderImportStatus importStatus, int orderId, KoganShipmentStatus shipmentStatus, string error)
+        KoganOrderImportStatus importStatus, int orderId, KoganShipmentStatus shipmentStatus, string error = null)
     {
         var now = DateTime.UtcNow;
         var isNew = record is null;

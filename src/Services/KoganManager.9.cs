@@ -276,7 +276,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services {
                 await _logger.ErrorAsync($"{KoganDefaults.SystemName}: error while publishing events for order #{order.Id}: {exception.Message}", exception);
             }
 
-            await _logService.LogAsync(account, KoganLogType.OrderImported, KoganLogLevel.Normal,
+            await _logService.LogAsync(account, KoganLogType.OrderImport, KoganLogLevel.Information,
                 $"Kogan.com order {koganOrder.OrderLabel} ({koganOrderId}) imported as Nop order {order.CustomOrderNumber} ({items.Count} item(s), {currencyCode}).",
                 null, order.Id, 0, koganOrderId);
 

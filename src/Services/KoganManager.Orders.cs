@@ -67,9 +67,9 @@ public partial class KoganManager
                     record.LastError = null;
                     await _koganOrderService.UpdateAsync(record);
                     await AddOrderNoteAsync(record.OrderId, global::b.a("", 61904) + reason + global::b.a("", 59110));
-                    await _logService.LogAsync(account, KoganLogType.Cancellation, KoganLogLevel.Information,
+                    await _logService.LogAsync(account, KoganLogType.OrderCancellation, KoganLogLevel.Information,
                         $"{(global::b.a("", 62457))}{record.OrderLabel}{(global::b.a("", 58651))}{reason}{(global::b.a("", 62055))}",
-                        response.FormatDetails(), orderId: record.OrderId, koganOrderId: record.KoganOrderId);
+                        response.FormatDetails(), orderId: record.OrderId, sku: record.KoganOrderId);
                     continue;
                 }
 
@@ -80,18 +80,18 @@ public partial class KoganManager
                 record.LastError = CommonHelper.EnsureMaximumLength(global::b.a("", 59970) + error, 4000);
                 await _koganOrderService.UpdateAsync(record);
                 await AddOrderNoteAsync(record.OrderId, global::b.a("", 58239) + error + global::b.a("", 62160));
-                await _logService.LogAsync(account, KoganLogType.Cancellation, KoganLogLevel.Error,
+                await _logService.LogAsync(account, KoganLogType.OrderCancellation, KoganLogLevel.Error,
                     $"{(global::b.a("", 60966))}{record.OrderLabel}{(global::b.a("", 61792))}{error}",
-                    response.FormatDetails(), orderId: record.OrderId, koganOrderId: record.KoganOrderId);
+                    response.FormatDetails(), orderId: record.OrderId, sku: record.KoganOrderId);
             }
             catch (Exception exception)
             {
                 record.CancelStatus = KoganCancelStatus.Failed;
                 record.LastError = CommonHelper.EnsureMaximumLength(global::b.a("", 59970) + exception.Message, 4000);
                 await _koganOrderService.UpdateAsync(record);
-                await _logService.LogAsync(account, KoganLogType.Cancellation, KoganLogLevel.Error,
+                await _logService.LogAsync(account, KoganLogType.OrderCancellation, KoganLogLevel.Error,
                     $"{(global::b.a("", 60966))}{record.OrderLabel}{(global::b.a("", 62507))}{exception.Message}",
-                    exception.ToString(), orderId: record.OrderId, koganOrderId: record.KoganOrderId);
+                    exception.ToString(), orderId: record.OrderId, sku: record.KoganOrderId);
             }
         }
     }

@@ -70,7 +70,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
         protected readonly KoganListingService _listingService;
         protected readonly KoganLogService _logService;
         protected readonly KoganOrderService _koganOrderService;
-        private static readonly SemaphoreSlim _syncGate = new(1, 1);
+        private static readonly SemaphoreSlim _manualRunSemaphore = new(1, 1);
         private static readonly ConcurrentDictionary<int, bool> _statusWorkers = new();
         protected readonly TestDataPlugin _vsn;
 
@@ -210,7 +210,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
             if (messages == null || !messages.Any())
                 return string.Empty;
 
-            return string.Join("; ", messages.Select(message => $"{message.Key}: {FlattenValue(message.Value)}"));
+            return string.Join("; ", messages.Select(message => $"{message.Key}: {JsonTokenToText(message.Value)}"));
         }
 
         protected virtual async Task<bool> IsKoganCustomerAsync(Customer customer)
@@ -321,7 +321,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
             if (first.IsSuccess)
             {
                 var loaded = (first.Data.Body?.Results ?? new List<CategoryDetail>())
-                    .Select(ParseCategory)
+                    .Select(ToCategoryInfo)
                     .Where(item => item != null)
                     .ToList();
 
@@ -350,7 +350,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
                     return (null, category.Error);
                 }
 
-                categories.AddRange(category.Data.Body?.Results?.Select(ParseCategory).Where(item => item != null) ?? Enumerable.Empty<KoganCategoryInfo>());
+                categories.AddRange(category.Data.Body?.Results?.Select(ToCategoryInfo).Where(item => item != null) ?? Enumerable.Empty<KoganCategoryInfo>());
                 if (string.IsNullOrWhiteSpace(category.Data.Body?.Next))
                     break;
                 page++;
@@ -359,6 +359,30 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
             await _logService.LogAsync(account, KoganLogType.Catalog, KoganLogLevel.Information,
                 $"Kogan categories for {store.CountryName} read page by page: {categories.Count} loaded.");
             return (categories, null);
+        }
+
+        protected virtual Task<decimal> NormalizePriceAsync(decimal price)
+        {
+            return Task.FromResult(Math.Round(price, 2, MidpointRounding.AwayFromZero));
+        }
+
+        /// <summary>
+        /// Gets how the product is sold: as itself when it has no attribute combinations, else through them
+        /// </summary>
+        protected virtual async Task<FulfillmentType> GetProductFulfillmentTypeAsync(Product product)
+        {
+            return (await _productAttributeService.GetAllProductAttributeCombinationsAsync(product.Id)).Any()
+                ? FulfillmentType.AttributeCombinations
+                : FulfillmentType.AutomaticThroughSettlement;
+        }
+
+        protected virtual async Task<Product> GetProductFromProductAttributeCombinationAsync(ProductAttributeCombination combination)
+        {
+            if (combination == null)
+                return null;
+
+            var product = await _productService.GetProductByIdAsync(combination.ProductId);
+            return product is { Deleted: false } ? product : null;
         }
         
         #endregion

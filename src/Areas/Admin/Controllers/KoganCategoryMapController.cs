@@ -7,7 +7,7 @@ using MelveVo.Plugin.Marketplace.Kogan.Domain;
 using MelveVo.Plugin.Marketplace.Kogan.Services;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Security;
+using Nop.Services.Security;
 using Nop.Services.Catalog;
 using Nop.Services.Localization;
 using Nop.Web.Areas.Admin.Controllers;

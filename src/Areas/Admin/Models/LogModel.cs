@@ -1,0 +1,8 @@
+using Nop.Web.Framework.Models;
+
+namespace MelveVo.Plugin.Marketplace.Kogan.Areas.Admin.Models
+{
+    public record LogModel : BaseNopEntityModel
+    {
+    }
+}
