@@ -42,9 +42,9 @@ public class KoganListingService
     public static string NormalizeCategory(string category)
     {
         var match = Regex.Match(category?.Trim() ?? string.Empty,
-            $"^{Regex.Escape(KoganDefaults.ProductCategoryLevelIdPrefix)}?(\\d+)$", RegexOptions.IgnoreCase);
+            $"^{Regex.Escape(KoganDefaults.ProductCategoryLevelIdPrefix)}?0*([1-9]\\d*)$", RegexOptions.IgnoreCase);
 
-        return match.Success ? KoganDefaults.ProductCategoryLevelIdPrefix + match.Groups[1].Value.TrimStart('0') : null;
+        return match.Success ? KoganDefaults.ProductCategoryLevelIdPrefix + match.Groups[1].Value : null;
     }
 
     /// <summary>

@@ -145,10 +145,13 @@ public partial class KoganManager
 
         var uploadBatchSize = ReducedBatchAccounts.ContainsKey(account.Id) ? KoganDefaults.UploadBatchSize / 2 : KoganDefaults.UploadBatchSize;
 
+        // the existing listings are taken before the creates mark theirs as existing
+        var existing = prepared.Where(item => item.Listing.Exists).ToList();
+
         foreach (var chunk in ChunkByProduct(prepared.Where(item => !item.Listing.Exists).ToList(), uploadBatchSize))
             await SubmitBatchAsync(account, chunk, false, fromAdmin, result);
 
-        foreach (var chunk in ChunkByProduct(prepared.Where(item => item.Listing.Exists).ToList(), uploadBatchSize))
+        foreach (var chunk in ChunkByProduct(existing, uploadBatchSize))
             await SubmitBatchAsync(account, chunk, true, fromAdmin, result);
     }
 }

@@ -21,6 +21,9 @@ using Nop.Services.Configuration;
 using Nop.Services.Messages;
 using Nop.Services.Plugins;
 
+// the host's EngineContext holds one provider at a time, as nopCommerce's does: hosts run one after the other
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MelveVo.Plugin.Marketplace.Kogan.Tests;
 
 /// <summary>
@@ -70,13 +73,17 @@ public sealed class TestHost : IAsyncDisposable
 
     public T Get<T>() => Services.GetRequiredService<T>();
 
+    /// <summary>The manager with its protected members callable</summary>
+    public TestKoganManager Manager() => ActivatorUtilities.CreateInstance<TestKoganManager>(Services);
+
     public IRepository<T> Repo<T>() where T : BaseEntity => Get<IRepository<T>>();
 
     /// <summary>Creates a controller of the request scope, as MVC does</summary>
     public T Controller<T>() where T : Controller
     {
+        Get<IHttpContextAccessor>().HttpContext = HttpContext; // set in the caller's flow: an async StartAsync's setting does not flow back
         var controller = ActivatorUtilities.CreateInstance<T>(Services);
-        controller.ControllerContext = new ControllerContext { HttpContext = HttpContext };
+        controller.ControllerContext = new ControllerContext { HttpContext = HttpContext, RouteData = new Microsoft.AspNetCore.Routing.RouteData() };
         controller.TempData = Get<ITempDataDictionaryFactory>().GetTempData(HttpContext);
         return controller;
     }

@@ -18,7 +18,7 @@ public class DefaultLogger(ILoggerFactory loggerFactory) : ILogger
 
     protected Task WriteAsync(LogLevel level, string message, Exception exception, Customer customer)
     {
-        _log.Log(level, exception, "{Message}{Customer}", message, customer == null ? null : $" (customer {customer.Id})");
+        _log.Log(level, exception, "{Message}{Customer}", message, customer == null ? string.Empty : $" (customer {customer.Id})");
         return Task.CompletedTask;
     }
 
