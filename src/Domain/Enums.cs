@@ -74,10 +74,9 @@ public enum KoganShipmentStatus
     NotRequired = 1,
     WaitingForShipment = 2,
     Pending = 3,
-    Sent = 4,
-    Completed = 5,
-    Failed = 6,
-    Abandoned = 7
+    Completed = 4,
+    Failed = 5,
+    Abandoned = 6
 }
 
 /// <summary>

@@ -123,7 +123,7 @@ public partial class KoganManager
             }
             else if (allDispatched && !allCancelled)
             {
-                if (record.ShipmentStatus != KoganShipmentStatus.Sent)
+                if (record.ShipmentStatus != KoganShipmentStatus.Completed)
                 {
                     record.ShipmentStatus = KoganShipmentStatus.NotRequired;
                 }

@@ -108,7 +108,7 @@ public partial class KoganManager
             return;
 
         var record = await _koganOrderService.GetByOrderIdAsync(shipment.OrderId);
-        if (record is null || record.ShipmentStatus is KoganShipmentStatus.None or KoganShipmentStatus.Sent)
+        if (record is null || record.ShipmentStatus is KoganShipmentStatus.None or KoganShipmentStatus.Completed)
             return;
 
         var account = await _accountService.GetAccountByIdAsync(record.AccountId);

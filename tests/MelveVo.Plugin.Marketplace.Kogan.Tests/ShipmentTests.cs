@@ -38,6 +38,11 @@ public class ShipmentTests
         Assert.Equal(new[] { ("KO-1001-1", 2, "T-1", "australia_post"), ("KO-1001-2", 1, "T-2", "australia_post") },
             koganOrder.DispatchedItems.Select(line => (line.Id, line.Quantity, line.TrackingNumber, line.Carrier)));
         Assert.Equal(KoganShipmentStatus.Completed, record.ShipmentStatus);
+
+        // the next import sees the order shipped on Kogan and keeps the sent shipments completed
+        await OrderFlow.NextSecondAsync();
+        await OrderFlow.ImportAsync(host, account);
+        Assert.Equal((KoganShipmentStatus.Completed, "SHIPPED"), (record.ShipmentStatus, record.KoganStatus));
     }
 
     [Fact]
