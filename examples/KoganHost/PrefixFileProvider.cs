@@ -1,3 +1,4 @@
+// Example host (plays nopCommerce's part, see Program.cs): PrefixFileProvider.
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Primitives;
 

@@ -1,3 +1,4 @@
+// Example host (plays nopCommerce's part, see Program.cs): ScheduleTaskLoop.
 using Nop.Hosting;
 using Nop.Services.ScheduleTasks;
 

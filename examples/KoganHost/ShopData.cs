@@ -1,3 +1,4 @@
+// Example host (plays nopCommerce's part, see Program.cs): ShopData.
 using System.Text.Json;
 using Nop.Core;
 using Nop.Data;

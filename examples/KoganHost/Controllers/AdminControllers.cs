@@ -1,3 +1,4 @@
+// Example host (plays nopCommerce's part, see Program.cs): AdminControllers.
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
