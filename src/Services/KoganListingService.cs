@@ -67,16 +67,17 @@ public class KoganListingService
 
     public virtual async Task<KoganListing> GetListingBySkuAsync(int accountId, string sku)
     {
-        sku = sku?.Trim();
-        return string.IsNullOrEmpty(sku) ? null : (await _listingRepository.Table.Where(listing => listing.AccountId == accountId).ToListAsync())
-            .FirstOrDefault(listing => string.Equals(listing.Sku, sku, StringComparison.InvariantCultureIgnoreCase));
+        sku = sku?.Trim().ToLowerInvariant();
+        return string.IsNullOrEmpty(sku) ? null : await _listingRepository.Table
+            .FirstOrDefaultAsync(listing => listing.AccountId == accountId && listing.Sku != null && listing.Sku.ToLowerInvariant() == sku);
     }
 
     public virtual async Task<IList<KoganListing>> GetListingsBySkusAsync(int accountId, IList<string> skus)
     {
-        var wanted = skus.Where(sku => !string.IsNullOrWhiteSpace(sku)).Select(sku => sku.Trim()).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
-        return (await _listingRepository.Table.Where(listing => listing.AccountId == accountId).ToListAsync())
-            .Where(listing => wanted.Contains(listing.Sku)).ToList();
+        var wanted = skus.Where(sku => !string.IsNullOrWhiteSpace(sku)).Select(sku => sku.Trim().ToLowerInvariant()).ToList();
+        return await _listingRepository.Table
+            .Where(listing => listing.AccountId == accountId && listing.Sku != null && wanted.Contains(listing.Sku.ToLowerInvariant()))
+            .ToListAsync();
     }
 
     public virtual async Task<IList<KoganListing>> GetListingsByIdsAsync(IList<int> listingIds)
@@ -227,7 +228,12 @@ public class KoganListingService
     /// </summary>
     public virtual async Task<(string Category, string CategoryName, int InheritedFromId)> GetInheritedCategoryAsync(KoganAccount account, int categoryId)
     {
-        var maps = await GetCategoryMapsAsync(account.Id);
+        return await GetInheritedCategoryAsync(account, categoryId, await GetCategoryMapsAsync(account.Id));
+    }
+
+    protected virtual async Task<(string Category, string CategoryName, int InheritedFromId)> GetInheritedCategoryAsync(KoganAccount account, int categoryId,
+        IDictionary<int, KoganCategoryMap> maps)
+    {
         var visited = new HashSet<int> { categoryId };
         var category = await _categoryService.GetCategoryByIdAsync(categoryId);
 
@@ -263,7 +269,7 @@ public class KoganListingService
 
         foreach (var categoryId in categoryIds)
         {
-            var (category, categoryName, inheritedFromId) = await GetInheritedCategoryAsync(account, categoryId);
+            var (category, categoryName, inheritedFromId) = await GetInheritedCategoryAsync(account, categoryId, maps);
             if (inheritedFromId > 0)
                 return (category, categoryName);
         }
