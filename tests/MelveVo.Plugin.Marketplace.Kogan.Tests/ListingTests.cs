@@ -24,10 +24,9 @@ internal static class Listed
         return listings;
     }
 
-    public static KoganSeller Seller(TestHost host) => host.Kogan.Backend.FindSeller(TestHost.SellerId, TestHost.SellerToken);
 
     public static StubApi.ProductReadDetail OnKogan(TestHost host, string sku) =>
-        host.Kogan.Backend.ReadProducts(Seller(host), "http://kogan.test", 200, true, [sku], 0).Results.SingleOrDefault();
+        host.Kogan.Backend.ReadProducts(host.Seller(), "http://kogan.test", 200, true, [sku], 0).Results.SingleOrDefault();
 }
 
 public class ListingTests
@@ -150,7 +149,7 @@ public class ListingTests
         var account = await host.CreateAccountAsync();
         var listing = (await Listed.UploadAsync(host, account, await host.AddProductAsync("R-1"))).Single();
         listing.Status = KoganListingStatus.Processing;
-        listing.TaskId = host.Kogan.Backend.Update(Listed.Seller(host), [new StubApi.ProductCreate { ProductSku = "R-1", Stock = 3 }]);
+        listing.TaskId = host.Kogan.Backend.Update(host.Seller(), [new StubApi.ProductCreate { ProductSku = "R-1", Stock = 3 }]);
         var untracked = new KoganListing { AccountId = account.Id, Sku = "R-2", Status = KoganListingStatus.Processing, Exists = true };
         var gone = new KoganListing { AccountId = account.Id, Sku = "R-3", Status = KoganListingStatus.Active, Exists = true };
         await host.Repo<KoganListing>().InsertAsync(untracked);

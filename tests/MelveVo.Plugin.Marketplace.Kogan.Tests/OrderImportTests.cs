@@ -41,9 +41,7 @@ internal static class OrderFlow
 
     public static List<string> Notes(TestHost host, int orderId) => host.Repo<OrderNote>().Table.Where(note => note.OrderId == orderId).Select(note => note.Note).ToList();
 
-    public static KoganSeller Seller(TestHost host) => host.Kogan.Backend.FindSeller(TestHost.SellerId, TestHost.SellerToken);
-
-    public static KoganOrderDto KoganOrder(TestHost host, string id) => host.Kogan.Backend.FindOrder(Seller(host), id);
+    public static KoganOrderDto KoganOrder(TestHost host, string id) => host.Kogan.Backend.FindOrder(host.Seller(), id);
 
     /// <summary>Ships the given quantities of the order's items (by Kogan line) through the shop's order processing</summary>
     public static async Task<Shipment> ShipAsync(TestHost host, string koganOrderId, string tracking, params (string Line, int Quantity)[] lines)
@@ -93,12 +91,12 @@ public class OrderImportTests
 
         //later on Kogan: KO-1001 fully dispatched, the rest of KO-1003 cancelled
         var backend = host.Kogan.Backend;
-        backend.Fulfill(OrderFlow.Seller(host), new OrderFulfillment { Id = "KO-1001", Items =
+        backend.Fulfill(host.Seller(), new OrderFulfillment { Id = "KO-1001", Items =
         [
             new ItemTracking { OrderItemId = "KO-1001-1", Quantity = 2, TrackingNumber = "T-1" },
             new ItemTracking { OrderItemId = "KO-1001-2", Quantity = 1, TrackingNumber = "T-1" }
         ] });
-        backend.Cancel(OrderFlow.Seller(host), OrderFlow.KoganOrder(host, "KO-1003"), new OrderCancellationRequest { Items =
+        backend.Cancel(host.Seller(), OrderFlow.KoganOrder(host, "KO-1003"), new OrderCancellationRequest { Items =
         [
             new OrderItemCancellation { Id = "KO-1003-1", Quantity = 1, Reason = "OUT_OF_STOCK" },
             new OrderItemCancellation { Id = "KO-1003-2", Quantity = 1, Reason = "OUT_OF_STOCK" }

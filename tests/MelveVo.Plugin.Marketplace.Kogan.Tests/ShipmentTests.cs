@@ -114,7 +114,7 @@ public class ShipmentTests
             case "no tracking":
                 break;
             default: //the order can't be found
-                OrderFlow.Seller(host).Orders.Remove(koganOrder);
+                host.Seller().Orders.Remove(koganOrder);
                 record.ShipmentAttempts = fault == "last attempt" ? 8 : 0;
                 break;
         }

@@ -76,6 +76,9 @@ public sealed class TestHost : IAsyncDisposable
     /// <summary>The manager with its protected members callable</summary>
     public TestKoganManager Manager() => ActivatorUtilities.CreateInstance<TestKoganManager>(Services);
 
+    /// <summary>The sample seller in the Kogan stand-in's state</summary>
+    public KoganSeller Seller() => Kogan.Backend.FindSeller(SellerId, SellerToken);
+
     public IRepository<T> Repo<T>() where T : BaseEntity => Get<IRepository<T>>();
 
     /// <summary>Creates a controller of the request scope, as MVC does</summary>
