@@ -117,16 +117,16 @@ public partial class KoganManager
                 break;
         }
 
-        var updated = 0;
-        var failed = 0;
+        var prices = 0;
+        var stocks = 0;
 
         foreach (var batch in pending.Chunk(KoganDefaults.StockPriceBatchSize))
         {
-            var (batchUpdated, batchFailed) = await SendPriceStockBatchAsync(account, batch.ToList(), result);
+            var (batchPrices, batchStocks) = await SendPriceStockBatchAsync(account, batch.ToList(), result);
 
-            updated += batchUpdated;
+            prices += batchPrices;
 
-            failed += batchFailed;
+            stocks += batchStocks;
         }
 
         if (!string.IsNullOrEmpty(currencyWarning) &&
@@ -144,9 +144,9 @@ public partial class KoganManager
                 string.Join(Environment.NewLine, errors.Take(500)));
         }
 
-        if (updated > 0 || failed > 0)
+        if (prices > 0 || stocks > 0)
             await _logService.LogAsync(account, KoganLogType.PriceStock, KoganLogLevel.Information,
                 string.Format(CultureInfo.InvariantCulture,
-                    "Price/stock run complete: {0} updated, {1} failed.", updated, failed));
+                    "Price/stock run complete: {0} prices and {1} stock levels updated.", prices, stocks));
     }
 }

@@ -26,6 +26,7 @@ public class PriceStockTests
         Assert.Equal(("25.00", 10), (Listed.OnKogan(host, "P-1").OfferData[account.CurrencyCode].Price, Listed.OnKogan(host, "P-1").Stock));
         Assert.Equal(("20.00", 4), (Listed.OnKogan(host, "P-2").OfferData[account.CurrencyCode].Price, Listed.OnKogan(host, "P-2").Stock));
         Assert.Equal([(25m, 10), (20m, 4), (20m, 10)], listings.Select(listing => (listing.LastPrice.Value, listing.LastStock.Value)));
+        Assert.Contains(host.Repo<KoganLog>().Table, log => log.Message == "Price/stock run complete: 1 prices and 1 stock levels updated.");
     }
 
     [Fact]
