@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 
 namespace KoganApi;
 
-public sealed class KoganApiServer : IAsyncDisposable, IDisposable
+public sealed class KoganApiServer : IAsyncDisposable
 {
     private const int CategoryPageSize = 50;
 
@@ -38,11 +38,7 @@ public sealed class KoganApiServer : IAsyncDisposable, IDisposable
 
     public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
-    public Task StopAsync() => _app.StopAsync();
-
     public ValueTask DisposeAsync() => _app.DisposeAsync();
-
-    public void Dispose() => DisposeAsync().AsTask().GetAwaiter().GetResult();
 
     private static void Map(WebApplication app, KoganBackend backend)
     {

@@ -24,19 +24,13 @@ namespace Nop.Core
 
     public class NopException : Exception
     {
-        public NopException() { }
         public NopException(string message) : base(message) { }
-        public NopException(string message, Exception innerException) : base(message, innerException) { }
     }
 
     public interface IPagedList<T> : IList<T>
     {
-        int PageIndex { get; }
         int PageSize { get; }
         int TotalCount { get; }
-        int TotalPages { get; }
-        bool HasPreviousPage { get; }
-        bool HasNextPage { get; }
     }
 
     /// <summary>One page of a list; without totalCount the page is cut from source, with it source already is the page</summary>
@@ -46,18 +40,12 @@ namespace Nop.Core
         {
             pageSize = Math.Max(pageSize, 1);
             TotalCount = totalCount ?? source.Count;
-            PageIndex = pageIndex;
             PageSize = pageSize;
-            TotalPages = (TotalCount + pageSize - 1) / pageSize;
             AddRange(totalCount.HasValue ? source : source.Skip(pageIndex * pageSize).Take(pageSize));
         }
 
-        public int PageIndex { get; }
         public int PageSize { get; }
         public int TotalCount { get; }
-        public int TotalPages { get; }
-        public bool HasPreviousPage => PageIndex > 0;
-        public bool HasNextPage => PageIndex + 1 < TotalPages;
     }
 }
 

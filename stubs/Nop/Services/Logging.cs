@@ -7,7 +7,6 @@ namespace Nop.Services.Logging;
 public interface ILogger
 {
     Task InformationAsync(string message, Exception exception = null, Customer customer = null);
-    Task WarningAsync(string message, Exception exception = null, Customer customer = null);
     Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
 }
 
@@ -24,9 +23,6 @@ public class DefaultLogger(ILoggerFactory loggerFactory) : ILogger
 
     public Task InformationAsync(string message, Exception exception = null, Customer customer = null) =>
         WriteAsync(LogLevel.Information, message, exception, customer);
-
-    public Task WarningAsync(string message, Exception exception = null, Customer customer = null) =>
-        WriteAsync(LogLevel.Warning, message, exception, customer);
 
     public Task ErrorAsync(string message, Exception exception = null, Customer customer = null) =>
         WriteAsync(LogLevel.Error, message, exception, customer);

@@ -7,7 +7,6 @@ public class Country : BaseEntity
 {
     public string Name { get; set; }
     public string TwoLetterIsoCode { get; set; }
-    public string ThreeLetterIsoCode { get; set; }
 }
 
 public class StateProvince : BaseEntity
