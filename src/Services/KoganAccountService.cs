@@ -8,12 +8,22 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services;
 /// </summary>
 public class KoganAccountService
 {
+    #region Fields
+
     protected readonly IRepository<KoganAccount> _accountRepository;
+
+    #endregion
+
+    #region Ctor
 
     public KoganAccountService(IRepository<KoganAccount> accountRepository)
     {
         _accountRepository = accountRepository;
     }
+
+    #endregion
+
+    #region Methods
 
     /// <summary>
     /// Gets the store setup the account trades in
@@ -31,6 +41,9 @@ public class KoganAccountService
         return !string.IsNullOrWhiteSpace(account?.SellerId) && !string.IsNullOrWhiteSpace(account.SellerToken);
     }
 
+    /// <summary>
+    /// Gets the accounts (the active ones only, if asked) in display order
+    /// </summary>
     public virtual async Task<IList<KoganAccount>> GetAllAccountsAsync(bool activeOnly = false)
     {
         return await _accountRepository.Table
@@ -39,24 +52,38 @@ public class KoganAccountService
             .ToListAsync();
     }
 
+    /// <summary>
+    /// Gets an account by identifier
+    /// </summary>
     public virtual async Task<KoganAccount> GetAccountByIdAsync(int accountId)
     {
         return accountId > 0 ? await _accountRepository.GetByIdAsync(accountId) : null;
     }
 
+    /// <summary>
+    /// Inserts an account
+    /// </summary>
     public virtual async Task InsertAccountAsync(KoganAccount account)
     {
         await _accountRepository.InsertAsync(account);
     }
 
+    /// <summary>
+    /// Updates an account
+    /// </summary>
     public virtual async Task UpdateAccountAsync(KoganAccount account)
     {
         account.UpdatedOnUtc = DateTime.UtcNow;
         await _accountRepository.UpdateAsync(account);
     }
 
+    /// <summary>
+    /// Deletes an account
+    /// </summary>
     public virtual async Task DeleteAccountAsync(KoganAccount account)
     {
         await _accountRepository.DeleteAsync(account);
     }
+
+    #endregion
 }

@@ -11,10 +11,19 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services;
 /// </summary>
 public class KoganListingService
 {
+    #region Fields
+
+    protected static readonly int[] ListedStatusIds =
+        [(int)KoganListingStatus.Submitted, (int)KoganListingStatus.Active, (int)KoganListingStatus.Inactive];
+
     protected readonly ICategoryService _categoryService;
     protected readonly IRepository<KoganCategoryMap> _categoryMapRepository;
     protected readonly IRepository<KoganListing> _listingRepository;
     protected readonly IRepository<Product> _productRepository;
+
+    #endregion
+
+    #region Ctor
 
     public KoganListingService(ICategoryService categoryService,
         IRepository<KoganCategoryMap> categoryMapRepository,
@@ -27,14 +36,32 @@ public class KoganListingService
         _productRepository = productRepository;
     }
 
+    #endregion
+
     #region Utilities
 
-    protected static readonly int[] ListedStatusIds =
-        [(int)KoganListingStatus.Submitted, (int)KoganListingStatus.Active, (int)KoganListingStatus.Inactive];
+    /// <summary>
+    /// Gets the category a shop category inherits from its nearest mapped parent among the maps, else the account's default (from 0)
+    /// </summary>
+    protected virtual async Task<(string Category, string CategoryName, int InheritedFromId)> GetInheritedCategoryAsync(KoganAccount account, int categoryId,
+        IDictionary<int, KoganCategoryMap> maps)
+    {
+        var category = await _categoryService.GetCategoryByIdAsync(categoryId);
+
+        while (category != null && category.ParentCategoryId > 0)
+        {
+            if (maps.TryGetValue(category.ParentCategoryId, out var map))
+                return (map.KoganCategory, map.KoganCategoryName, category.ParentCategoryId);
+
+            category = await _categoryService.GetCategoryByIdAsync(category.ParentCategoryId);
+        }
+
+        return (account.DefaultCategory, account.DefaultCategoryName, 0);
+    }
 
     #endregion
 
-    #region Static helpers
+    #region Methods
 
     /// <summary>
     /// Normalizes a Kogan category identifier ("123", "K123") to its saved form, or null when it isn't one
@@ -55,16 +82,18 @@ public class KoganListingService
         return listing?.Sku?.StartsWith(KoganDefaults.SkippedProductMarkerPrefix, StringComparison.InvariantCultureIgnoreCase) == true;
     }
 
-    #endregion
-
-    #region Listings
-
+    /// <summary>
+    /// Gets the listing of a product or combination for the account
+    /// </summary>
     public virtual async Task<KoganListing> GetListingAsync(int accountId, int productId, int combinationId = 0)
     {
         return await _listingRepository.Table.FirstOrDefaultAsync(listing =>
             listing.AccountId == accountId && listing.ProductId == productId && listing.CombinationId == combinationId);
     }
 
+    /// <summary>
+    /// Gets the listing of the account with the SKU (case ignored)
+    /// </summary>
     public virtual async Task<KoganListing> GetListingBySkuAsync(int accountId, string sku)
     {
         sku = sku?.Trim().ToLowerInvariant();
@@ -72,6 +101,9 @@ public class KoganListingService
             .FirstOrDefaultAsync(listing => listing.AccountId == accountId && listing.Sku != null && listing.Sku.ToLowerInvariant() == sku);
     }
 
+    /// <summary>
+    /// Gets the listings of the account with the SKUs (case ignored)
+    /// </summary>
     public virtual async Task<IList<KoganListing>> GetListingsBySkusAsync(int accountId, IList<string> skus)
     {
         var wanted = skus.Where(sku => !string.IsNullOrWhiteSpace(sku)).Select(sku => sku.Trim().ToLowerInvariant()).ToList();
@@ -80,11 +112,17 @@ public class KoganListingService
             .ToListAsync();
     }
 
+    /// <summary>
+    /// Gets the listings by identifiers
+    /// </summary>
     public virtual async Task<IList<KoganListing>> GetListingsByIdsAsync(IList<int> listingIds)
     {
         return await _listingRepository.GetByIdsAsync(listingIds);
     }
 
+    /// <summary>
+    /// Gets the listings of a product for the account
+    /// </summary>
     public virtual async Task<IList<KoganListing>> GetListingsByProductAsync(int productId, int accountId)
     {
         return await _listingRepository.Table
@@ -93,17 +131,26 @@ public class KoganListingService
             .ToListAsync();
     }
 
+    /// <summary>
+    /// Inserts a listing
+    /// </summary>
     public virtual async Task InsertListingAsync(KoganListing listing)
     {
         await _listingRepository.InsertAsync(listing);
     }
 
+    /// <summary>
+    /// Updates a listing
+    /// </summary>
     public virtual async Task UpdateListingAsync(KoganListing listing)
     {
         listing.UpdatedOnUtc = DateTime.UtcNow;
         await _listingRepository.UpdateAsync(listing);
     }
 
+    /// <summary>
+    /// Deletes a listing
+    /// </summary>
     public virtual async Task DeleteListingAsync(KoganListing listing)
     {
         await _listingRepository.DeleteAsync(listing);
@@ -122,6 +169,9 @@ public class KoganListingService
             .ToListAsync();
     }
 
+    /// <summary>
+    /// Gets the listings of the account waiting for a Kogan task
+    /// </summary>
     public virtual async Task<IList<KoganListing>> GetProcessingListingsAsync(int accountId)
     {
         return await _listingRepository.Table
@@ -190,10 +240,9 @@ public class KoganListingService
             .ToList();
     }
 
-    #endregion
-
-    #region Categories
-
+    /// <summary>
+    /// Gets the category maps of the account, by shop category
+    /// </summary>
     public virtual async Task<IDictionary<int, KoganCategoryMap>> GetCategoryMapsAsync(int accountId)
     {
         return (await _categoryMapRepository.Table.Where(map => map.AccountId == accountId).ToListAsync())
@@ -229,23 +278,6 @@ public class KoganListingService
     public virtual async Task<(string Category, string CategoryName, int InheritedFromId)> GetInheritedCategoryAsync(KoganAccount account, int categoryId)
     {
         return await GetInheritedCategoryAsync(account, categoryId, await GetCategoryMapsAsync(account.Id));
-    }
-
-    protected virtual async Task<(string Category, string CategoryName, int InheritedFromId)> GetInheritedCategoryAsync(KoganAccount account, int categoryId,
-        IDictionary<int, KoganCategoryMap> maps)
-    {
-        var visited = new HashSet<int> { categoryId };
-        var category = await _categoryService.GetCategoryByIdAsync(categoryId);
-
-        while (category != null && category.ParentCategoryId > 0 && visited.Add(category.ParentCategoryId))
-        {
-            if (maps.TryGetValue(category.ParentCategoryId, out var map))
-                return (map.KoganCategory, map.KoganCategoryName, category.ParentCategoryId);
-
-            category = await _categoryService.GetCategoryByIdAsync(category.ParentCategoryId);
-        }
-
-        return (account.DefaultCategory, account.DefaultCategoryName, 0);
     }
 
     /// <summary>

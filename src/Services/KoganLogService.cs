@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Marketplace.Kogan.Domain;
-using Nop.Core;
 using Nop.Data;
 
 namespace MelveVo.Plugin.Marketplace.Kogan.Services;
@@ -9,12 +8,22 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services;
 /// </summary>
 public class KoganLogService
 {
+    #region Fields
+
     protected readonly IRepository<KoganLog> _logRepository;
+
+    #endregion
+
+    #region Ctor
 
     public KoganLogService(IRepository<KoganLog> logRepository)
     {
         _logRepository = logRepository;
     }
+
+    #endregion
+
+    #region Methods
 
     /// <summary>
     /// Cuts a text to the maximum length
@@ -35,22 +44,30 @@ public class KoganLogService
             AccountId = account?.Id ?? 0,
             LogType = logType,
             LogLevel = logLevel,
-            Message = Truncate(message, 4000),
+            Message = message,
             Details = Truncate(details, KoganDefaults.MaxLoggedBodyLength),
             OrderId = orderId,
             ProductId = productId,
-            Sku = CommonHelper.EnsureMaximumLength(sku, 100),
+            Sku = sku,
             CreatedOnUtc = DateTime.UtcNow
         });
     }
 
+    /// <summary>
+    /// Counts the log entries of a product
+    /// </summary>
     public virtual async Task<int> CountByProductAsync(int productId)
     {
         return await _logRepository.Table.CountAsync(log => log.ProductId == productId);
     }
 
+    /// <summary>
+    /// Deletes the log entries created before the date
+    /// </summary>
     public virtual async Task DeleteOlderThanAsync(DateTime olderThanUtc)
     {
         await _logRepository.DeleteAsync(log => log.CreatedOnUtc < olderThanUtc);
     }
+
+    #endregion
 }

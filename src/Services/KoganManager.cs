@@ -361,6 +361,9 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
             return (categories, null);
         }
 
+        /// <summary>
+        /// Rounds a price to cents, halves away from zero
+        /// </summary>
         protected virtual Task<decimal> NormalizePriceAsync(decimal price)
         {
             return Task.FromResult(Math.Round(price, 2, MidpointRounding.AwayFromZero));
@@ -376,6 +379,9 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
                 : FulfillmentType.AutomaticThroughSettlement;
         }
 
+        /// <summary>
+        /// Gets the product of an attribute combination, or null when it is deleted
+        /// </summary>
         protected virtual async Task<Product> GetProductFromProductAttributeCombinationAsync(ProductAttributeCombination combination)
         {
             if (combination == null)

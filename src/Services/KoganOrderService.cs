@@ -8,8 +8,14 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services;
 /// </summary>
 public class KoganOrderService
 {
+    #region Fields
+
     protected readonly IRepository<KoganOrder> _orderRepository;
     protected readonly IRepository<KoganOrderItem> _itemRepository;
+
+    #endregion
+
+    #region Ctor
 
     public KoganOrderService(IRepository<KoganOrder> orderRepository, IRepository<KoganOrderItem> itemRepository)
     {
@@ -17,34 +23,56 @@ public class KoganOrderService
         _itemRepository = itemRepository;
     }
 
+    #endregion
+
+    #region Methods
+
+    /// <summary>
+    /// Inserts an order record
+    /// </summary>
     public virtual async Task InsertAsync(KoganOrder record)
     {
         await _orderRepository.InsertAsync(record);
     }
 
+    /// <summary>
+    /// Updates an order record
+    /// </summary>
     public virtual async Task UpdateAsync(KoganOrder record)
     {
         record.UpdatedOnUtc = DateTime.UtcNow;
         await _orderRepository.UpdateAsync(record);
     }
 
+    /// <summary>
+    /// Deletes an order record and its lines
+    /// </summary>
     public virtual async Task DeleteAsync(KoganOrder record)
     {
         await _itemRepository.DeleteAsync(item => item.KoganOrderId == record.Id);
         await _orderRepository.DeleteAsync(record);
     }
 
+    /// <summary>
+    /// Gets the order records by identifiers
+    /// </summary>
     public virtual async Task<IList<KoganOrder>> GetByIdsAsync(IList<int> recordIds)
     {
         return await _orderRepository.GetByIdsAsync(recordIds);
     }
 
+    /// <summary>
+    /// Gets the order record of a Kogan order
+    /// </summary>
     public virtual async Task<KoganOrder> GetByKoganOrderIdAsync(string koganOrderId)
     {
         var id = koganOrderId?.Trim();
         return string.IsNullOrEmpty(id) ? null : await _orderRepository.Table.FirstOrDefaultAsync(record => record.KoganOrderId == id);
     }
 
+    /// <summary>
+    /// Gets the order records of the Kogan orders, by Kogan order ID
+    /// </summary>
     public virtual async Task<IDictionary<string, KoganOrder>> GetByKoganOrderIdsAsync(IList<string> koganOrderIds)
     {
         var ids = koganOrderIds.Where(id => !string.IsNullOrWhiteSpace(id)).Select(id => id.Trim()).ToList();
@@ -52,21 +80,33 @@ public class KoganOrderService
             .ToDictionary(record => record.KoganOrderId, StringComparer.InvariantCultureIgnoreCase);
     }
 
+    /// <summary>
+    /// Gets the order record of a shop order
+    /// </summary>
     public virtual async Task<KoganOrder> GetByOrderIdAsync(int orderId)
     {
         return orderId > 0 ? await _orderRepository.Table.FirstOrDefaultAsync(record => record.OrderId == orderId) : null;
     }
 
+    /// <summary>
+    /// Gets the lines of an order record
+    /// </summary>
     public virtual async Task<IList<KoganOrderItem>> GetItemsAsync(int recordId)
     {
         return await _itemRepository.Table.Where(item => item.KoganOrderId == recordId).OrderBy(item => item.Id).ToListAsync();
     }
 
+    /// <summary>
+    /// Inserts an order line
+    /// </summary>
     public virtual async Task InsertItemAsync(KoganOrderItem item)
     {
         await _itemRepository.InsertAsync(item);
     }
 
+    /// <summary>
+    /// Updates an order line
+    /// </summary>
     public virtual async Task UpdateItemAsync(KoganOrderItem item)
     {
         await _itemRepository.UpdateAsync(item);
@@ -119,4 +159,6 @@ public class KoganOrderService
             .OrderBy(record => record.Id)
             .ToListAsync();
     }
+
+    #endregion
 }
