@@ -18,7 +18,7 @@ public class AccountTests
         Name = "Kogan AU", Active = true, StoreId = 1, SellerId = TestHost.SellerId, SellerToken = TestHost.SellerToken,
         UseTestEnvironment = true, CurrencyCode = TestHost.Store1.CurrencyCode, DefaultCategory = "101", ProductLocation = "Australia",
         HandlingDays = 2, ImportOrders = true, VirtualCustomerEmail = "kogan@shop.test", CancelOnKogan = true,
-        CancellationReason = KoganDefaults.CancellationReasons[1], UploadShipments = true, DefaultCarrierCode = "couriers_please"
+        CancellationReason = KoganDefaults.CancellationReasons[1], UploadShipments = true, DefaultCarrierCode = "carrier_a"
     };
 
     private static FormCollection Pressed(string button) => new(new() { [button] = button });
@@ -143,9 +143,9 @@ public class AccountTests
     }
 
     [Theory]
-    [InlineData("Shipping.FedEx=fedex", "shipping.fedex", "Ground", "my_carrier", "fedex")]
-    [InlineData("fedex=fedex\n express = startrack ", "Shipping.FixedRate", "Express Post", "my_carrier", "startrack")]
-    [InlineData("no separator\n=startrack\nGround=", "Shipping.FixedRate", "Ground", " my_carrier ", "my_carrier")]
+    [InlineData("Shipping.Courier=carrier_b", "shipping.courier", "Ground", "my_carrier", "carrier_b")]
+    [InlineData("courier=carrier_b\n express = carrier_c ", "Shipping.FixedRate", "Express Post", "my_carrier", "carrier_c")]
+    [InlineData("no separator\n=carrier_c\nGround=", "Shipping.FixedRate", "Ground", " my_carrier ", "my_carrier")]
     [InlineData("", "Shipping.FixedRate", "Ground", " ", "australia_post")]
     public void ResolveCarrier_MapsShippingMethodElseDefaults(string mapping, string computationMethod, string method, string defaultCarrier, string expected)
     {

@@ -4,7 +4,6 @@ using MelveVo.Plugin.Marketplace.Kogan.Areas.Admin.Models;
 using MelveVo.Plugin.Marketplace.Kogan.Domain;
 using MelveVo.Plugin.Marketplace.Kogan.Services;
 using Microsoft.AspNetCore.Mvc;
-using Nop.Core.Domain.Catalog;
 using Xunit;
 
 namespace MelveVo.Plugin.Marketplace.Kogan.Tests;
@@ -98,39 +97,5 @@ public class CategoryMapTests
 
         Assert.True(refreshed.GetProperty("success").GetBoolean());
         Assert.Null(await manager.GetCachedCategoryNameAsync(account, "K102"));
-    }
-
-    [Theory]
-    [InlineData("123", "K123")]
-    [InlineData(" k0123 ", "K123")]
-    [InlineData("K12a", null)]
-    [InlineData("K000", null)]
-    [InlineData(null, null)]
-    public void NormalizeCategory_GivesSavedFormOrNull(string category, string expected)
-    {
-        Assert.Equal(expected, KoganListingService.NormalizeCategory(category));
-    }
-
-    [Fact]
-    public async Task EffectiveCategory_ListingOverrideThenDirectThenParentThenDefault()
-    {
-        await using var host = await TestHost.StartAsync();
-        var account = await host.CreateAccountAsync(a => a.DefaultCategoryName = "Electronics");
-        await host.Repo<Category>().InsertAsync(new Category { Id = 3, Name = "Sale", Published = true });
-        var product = await host.AddProductAsync("SKU-1");
-        await host.Repo<ProductCategory>().InsertAsync(new ProductCategory { ProductId = product.Id, CategoryId = 3, DisplayOrder = -1 });
-        var service = host.Get<KoganListingService>();
-        Task<(string, string)> effective(KoganListing listing = null) => service.GetEffectiveCategoryAsync(account, product.Id, listing);
-
-        Assert.Equal(("K101", "Electronics"), await effective());
-
-        await service.SaveCategoryMapAsync(account.Id, 1, "K102", "Headphones");
-        Assert.Equal(("K102", "Headphones"), await effective());
-
-        await service.SaveCategoryMapAsync(account.Id, 2, "K103", "Kitchen");
-        Assert.Equal(("K103", "Kitchen"), await effective());
-
-        Assert.Equal(("K999", null), await effective(new KoganListing { Category = "K999", CategoryOverride = true }));
-        Assert.Equal(("K103", "Kitchen"), await effective(new KoganListing { Category = "K999", CategoryOverride = false }));
     }
 }

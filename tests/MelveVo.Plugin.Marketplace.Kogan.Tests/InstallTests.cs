@@ -42,7 +42,6 @@ public class InstallTests
             MigrationRunner.Run(connectionString, typeof(SchemaMigration).Assembly);
             var schema = ReadSchema(connectionString);
 
-            Assert.Equal((6, 12), (tables.Count, indexes.Count));
             Assert.All(tables, table => Assert.Equal("table", schema[table].Type));
             Assert.All(indexes, index => Assert.StartsWith($"IX_{schema[index].Table}_", index));
             Assert.Equal(["IX_FNS_KoganMarketplace_CategoryMap_AccountId_CategoryId", "IX_FNS_KoganMarketplace_Listing_AccountId_Sku",

@@ -84,12 +84,12 @@ public class ListingRulesTests
 
         foreach (var delay in KoganDefaults.RetryDelays.Take(2))
         {
-            await manager.FailListing(account, listing, "Boom");
+            await manager.FailListingAsync(account, listing, "Boom");
             Assert.Equal((KoganListingStatus.Error, "Boom", null), (listing.Status, listing.LastError, listing.TaskId));
             Assert.InRange(listing.NextAttemptOnUtc.Value - DateTime.UtcNow, delay - TimeSpan.FromMinutes(1), delay);
         }
 
-        await manager.FailListing(account, listing, "Boom");
+        await manager.FailListingAsync(account, listing, "Boom");
         Assert.Equal((KoganListingStatus.Abandoned, 3, null), (listing.Status, listing.Attempts, listing.NextAttemptOnUtc));
     }
 
@@ -120,7 +120,7 @@ public class ListingRulesTests
         var task = new KoganResponse<KoganEnvelope<ProductEditResponse>> { IsSuccess = true, StatusCode = 200, Data = new() { Status = "COMPLETE_WITH_ERRORS", Body = body } };
         var result = new KoganRunResult();
 
-        await host.Manager().ApplyTaskResult(account, [failed, warned], task, result);
+        await host.Manager().ApplyTaskResultAsync(account, [failed, warned], task, result);
 
         Assert.Equal((1, 1), (result.Failed, result.Succeeded));
         Assert.Equal((KoganListingStatus.Error, "category: Unknown. Again.; stock: Missing.", null), (failed.Status, failed.LastError, failed.DataHash));

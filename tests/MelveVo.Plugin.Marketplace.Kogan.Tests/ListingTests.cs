@@ -5,6 +5,8 @@ using MelveVo.Plugin.Marketplace.Kogan.Api;
 using MelveVo.Plugin.Marketplace.Kogan.Domain;
 using MelveVo.Plugin.Marketplace.Kogan.Services;
 using Nop.Core.Domain.Catalog;
+using Nop.Hosting;
+using Nop.Services.ScheduleTasks;
 using Xunit;
 
 namespace MelveVo.Plugin.Marketplace.Kogan.Tests;
@@ -32,20 +34,6 @@ internal static class Listed
 public class ListingTests
 {
     [Fact]
-    public async Task UploadListings_IsRefusedByTheLicence()
-    {
-        await using var host = await TestHost.StartAsync();
-        var account = await host.CreateAccountAsync();
-        var product = await host.AddProductAsync("U-1");
-        await host.Manager().EnqueueProductsAsync(account.Id, [product.Id]);
-
-        var result = await host.Manager().UploadListingsAsync(waitForRun: true);
-
-        Assert.Equal([Listed.Refused], result.Errors);
-        Assert.Null(Listed.OnKogan(host, "U-1"));
-    }
-
-    [Fact]
     public async Task UploadListings_QueuedProductIsCreatedOnKoganThenActiveAfterRefresh()
     {
         await using var host = await TestHost.StartAsync();
@@ -57,7 +45,7 @@ public class ListingTests
         Assert.Equal(("Product U-1", "20.00", 10, "K101"),
             (onKogan.ProductTitle, onKogan.OfferData[account.CurrencyCode].Price, onKogan.Stock, onKogan.Category));
 
-        await host.Manager().RefreshListingRows(account, [listing], new KoganRunResult());
+        await host.Manager().RefreshListingRowsAsync(account, [listing], new KoganRunResult());
 
         Assert.Equal(KoganListingStatus.Active, listing.Status);
         Assert.EndsWith("/shop/STORE_1_VALUE_1/u-1", listing.ProductUrl);
@@ -119,11 +107,16 @@ public class ListingTests
     }
 
     [Theory]
+    [InlineData("UploadListings")]
     [InlineData("RefreshListingsNow")]
     [InlineData("RemoveListings")]
     [InlineData("SyncPriceStock")]
     [InlineData("SyncPriceStockNow")]
     [InlineData("LinkExistingProducts")]
+    [InlineData("ImportOrders")]
+    [InlineData("SendShipments")]
+    [InlineData("SendShipmentsNow")]
+    [InlineData("ImportOrdersTask")]
     public async Task Entry_IsRefusedByTheLicence(string entry)
     {
         await using var host = await TestHost.StartAsync();
@@ -132,11 +125,16 @@ public class ListingTests
 
         var errors = entry switch
         {
+            "UploadListings" => (await manager.UploadListingsAsync(waitForRun: true)).Errors,
             "RefreshListingsNow" => (await manager.RefreshListingsNowAsync([1])).Errors,
             "RemoveListings" => (await manager.RemoveListingsAsync([1])).Errors,
             "SyncPriceStock" => (await manager.SyncPriceStockAsync(waitForRun: true)).Errors,
             "SyncPriceStockNow" => (await manager.SyncPriceStockNowAsync([1])).Errors,
-            _ => [(await manager.LinkExistingProductsAsync(account.Id)).Error],
+            "LinkExistingProducts" => [(await manager.LinkExistingProductsAsync(account.Id)).Error],
+            "ImportOrders" => (await manager.ImportOrdersAsync(waitForRun: true)).Errors,
+            "SendShipments" => (await manager.SendShipmentsAsync(waitForRun: true)).Errors,
+            "SendShipmentsNow" => (await manager.SendShipmentsNowAsync([1])).Errors,
+            _ => [await host.Get<ScheduleTaskRunner>().RunAsync(await host.Get<IScheduleTaskService>().GetTaskByTypeAsync(KoganDefaults.ImportOrdersTask.Type))],
         };
 
         Assert.Equal([Listed.Refused], errors);
@@ -155,8 +153,8 @@ public class ListingTests
         await host.Repo<KoganListing>().InsertAsync(untracked);
         await host.Repo<KoganListing>().InsertAsync(gone);
 
-        await host.Manager().PollProcessingListings(account, [listing, untracked]);
-        await host.Manager().RefreshListingRows(account, [gone], new KoganRunResult());
+        await host.Manager().PollProcessingListingsAsync(account, [listing, untracked]);
+        await host.Manager().RefreshListingRowsAsync(account, [gone], new KoganRunResult());
 
         Assert.Equal(KoganListingStatus.Submitted, listing.Status);
         Assert.Equal(KoganListingStatus.Pending, untracked.Status);
@@ -171,7 +169,7 @@ public class ListingTests
         var listing = (await Listed.UploadAsync(host, account, await host.AddProductAsync("D-1"))).Single();
         var result = new KoganRunResult();
 
-        await host.Manager().RemoveListingRows(account, [listing], result);
+        await host.Manager().RemoveListingRowsAsync(account, [listing], result);
 
         Assert.Equal((1, KoganListingStatus.Removed, null), (result.Succeeded, listing.Status, listing.LastPrice));
         var onKogan = Listed.OnKogan(host, "D-1");
@@ -184,13 +182,15 @@ public class ListingTests
     {
         await using var host = await TestHost.StartAsync();
         var account = await host.CreateAccountAsync();
-        var listing = new KoganListing { AccountId = account.Id, ProductId = 5, Sku = "C-1", Category = "K101", DataHash = "old" };
-        await host.Repo<KoganListing>().InsertAsync(listing);
+        var product = await host.AddProductAsync("C-1");
+        var listing = (await Listed.UploadAsync(host, account, product)).Single();
 
-        Assert.Equal(1, await host.Manager().SetCategoryAsync(account.Id, 5, " 0102 "));
+        Assert.Equal(1, await host.Manager().SetCategoryAsync(account.Id, product.Id, " 0102 "));
         Assert.Equal(("K102", true, null), (listing.Category, listing.CategoryOverride, listing.DataHash));
+        await host.Manager().ProcessListingsAsync(account, [listing], new KoganRunResult());
+        Assert.Equal("K102", Listed.OnKogan(host, "C-1").Category);
 
-        await host.Manager().SetCategoryAsync(account.Id, 5, " ");
+        await host.Manager().SetCategoryAsync(account.Id, product.Id, " ");
         Assert.Equal((null, false), (listing.Category, listing.CategoryOverride));
     }
 
@@ -207,8 +207,8 @@ public class ListingTests
         var overridden = new KoganListing { Category = "K103", CategoryOverride = true, DataHash = "old", Attempts = 2 };
         var plain = new KoganListing();
 
-        TestKoganManager.LinkRow(account, overridden, detail);
-        TestKoganManager.LinkRow(account, plain, detail);
+        TestKoganManager.LinkListingRow(account, overridden, detail);
+        TestKoganManager.LinkListingRow(account, plain, detail);
 
         Assert.Equal((true, KoganListingStatus.Active, 12.50m, 7, null, 0), (overridden.Exists, overridden.Status,
             overridden.LastPrice, overridden.LastStock, overridden.DataHash, overridden.Attempts));

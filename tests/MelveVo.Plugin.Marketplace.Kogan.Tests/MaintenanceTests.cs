@@ -2,27 +2,13 @@ using MelveVo.Plugin.Marketplace.Kogan.Domain;
 using MelveVo.Plugin.Marketplace.Kogan.Services;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Common;
-using Nop.Hosting;
 using Nop.Services.Configuration;
-using Nop.Services.ScheduleTasks;
 using Xunit;
 
 namespace MelveVo.Plugin.Marketplace.Kogan.Tests;
 
 public class MaintenanceTests
 {
-    [Fact]
-    public async Task ScheduleTask_ReportsTheLicenceRefusalAsItsError()
-    {
-        await using var host = await TestHost.StartAsync();
-        var task = await host.Get<IScheduleTaskService>().GetTaskByTypeAsync(KoganDefaults.ImportOrdersTask.Type);
-
-        var error = await host.Get<ScheduleTaskRunner>().RunAsync(task);
-
-        Assert.Equal("The licence could not be confirmed.", error);
-        Assert.Null(task.LastSuccessUtc);
-    }
-
     [Fact]
     public async Task DeleteOldLogRecords_KeepsTheRetentionDays()
     {

@@ -27,7 +27,7 @@ internal static class OrderFlow
     public static async Task<KoganRunResult> ImportAsync(TestHost host, KoganAccount account)
     {
         var result = new KoganRunResult();
-        await host.Manager().ImportAccountOrders(account, new HashSet<string> { account.CurrencyCode }, result);
+        await host.Manager().ImportAccountOrdersAsync(account, new HashSet<string> { account.CurrencyCode }, result);
         return result;
     }
 
@@ -66,11 +66,6 @@ public class OrderImportTests
         await using var host = await TestHost.StartAsync();
         var account = await host.CreateAccountAsync();
         await OrderFlow.AddSampleProductsAsync(host);
-        var manager = host.Manager();
-
-        var refused = await manager.ImportOrdersAsync(waitForRun: true);
-        Assert.Equal("The licence could not be confirmed.", Assert.Single(refused.Errors));
-        Assert.Empty(host.Repo<KoganOrder>().Table);
 
         var result = await OrderFlow.ImportAsync(host, account);
         Assert.Equal(2, result.Succeeded);

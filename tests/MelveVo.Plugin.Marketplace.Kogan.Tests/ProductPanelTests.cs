@@ -24,9 +24,14 @@ public class ProductPanelTests
     public async Task ProductPanel_ShowsListingRowsAndEffectiveCategory()
     {
         await using var host = await TestHost.StartAsync();
-        var account = await host.CreateAccountAsync();
+        var account = await host.CreateAccountAsync(a => a.DefaultCategoryName = "Electronics");
         var product = await host.AddProductAsync("SKU-RED");
-        await host.Get<KoganListingService>().SaveCategoryMapAsync(account.Id, 1, "K102", "Headphones");
+        await host.Repo<Category>().InsertAsync(new Category { Id = 3, Name = "Sale", Published = true });
+        await host.Repo<ProductCategory>().InsertAsync(new ProductCategory { ProductId = product.Id, CategoryId = 3, DisplayOrder = -1 });
+        var service = host.Get<KoganListingService>();
+        var unmapped = await PanelAsync(host, product.Id);
+        Assert.Equal(("K101", "Electronics"), (unmapped.MappedCategory, unmapped.MappedCategoryName));
+        await service.SaveCategoryMapAsync(account.Id, 1, "K102", "Headphones");
         foreach (var sku in new[] { "SKU-RED", KoganDefaults.SkippedProductMarkerPrefix + "SKU-RED" })
             await host.Repo<KoganListing>().InsertAsync(new KoganListing
                 { AccountId = account.Id, ProductId = product.Id, Sku = sku, Status = KoganListingStatus.Active });
@@ -36,6 +41,8 @@ public class ProductPanelTests
         var listing = Assert.Single(panel.Listings);
         Assert.Equal(("SKU-RED", "Active"), (listing.Sku, listing.Status));
         Assert.Equal(("K102", "Headphones", null), (panel.MappedCategory, panel.MappedCategoryName, panel.IneligibilityReason));
+        await service.SaveCategoryMapAsync(account.Id, 2, "K103", "Kitchen");
+        Assert.Equal("K103", (await PanelAsync(host, product.Id)).MappedCategory);
     }
 
     [Theory]

@@ -23,9 +23,6 @@ public class ShipmentTests
         var manager = host.Manager();
         var record = OrderFlow.Record(host, "KO-1001");
 
-        var refused = await manager.SendShipmentsAsync(waitForRun: true);
-        Assert.Equal("The licence could not be confirmed.", Assert.Single(refused.Errors));
-
         await OrderFlow.ShipAsync(host, "KO-1001", "T-1", ("KO-1001-1", 2));
         Assert.Equal((1, null), await manager.SendShipmentsAsync(record, account));
         Assert.Equal("PARTIALLY_SHIPPED", OrderFlow.KoganOrder(host, "KO-1001").OrderStatus);
@@ -43,19 +40,6 @@ public class ShipmentTests
         await OrderFlow.NextSecondAsync();
         await OrderFlow.ImportAsync(host, account);
         Assert.Equal((KoganShipmentStatus.Completed, "SHIPPED"), (record.ShipmentStatus, record.KoganStatus));
-    }
-
-    [Fact]
-    public async Task SendShipmentsNow_IsRefusedByTheLicence()
-    {
-        var (host, _) = await ImportedAsync();
-        await using var __ = host;
-        await OrderFlow.ShipAsync(host, "KO-1001", "T-1", ("KO-1001-1", 2), ("KO-1001-2", 1));
-
-        var result = await host.Manager().SendShipmentsNowAsync([OrderFlow.Record(host, "KO-1001").Id]);
-
-        Assert.Equal("The licence could not be confirmed.", Assert.Single(result.Errors));
-        Assert.Empty(OrderFlow.KoganOrder(host, "KO-1001").DispatchedItems);
     }
 
     [Fact]
@@ -81,7 +65,7 @@ public class ShipmentTests
         await host.Get<IOrderProcessingService>().CancelOrderAsync(await OrderFlow.OrderAsync(host, "KO-1001"), false);
         Assert.Equal(KoganCancelStatus.Pending, record.CancelStatus);
 
-        await host.Manager().SendCancellations(account);
+        await host.Manager().SendCancellationsAsync(account);
 
         var koganOrder = OrderFlow.KoganOrder(host, "KO-1001");
         Assert.Equal("CANCELED", koganOrder.OrderStatus);

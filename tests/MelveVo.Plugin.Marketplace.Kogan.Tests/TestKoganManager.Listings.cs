@@ -6,11 +6,17 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Tests;
 
 public partial class TestKoganManager
 {
-    public Task RefreshListingRows(KoganAccount a, IList<KoganListing> l, KoganRunResult r) => RefreshListingRowsAsync(a, l, r);
-    public Task PollProcessingListings(KoganAccount a, IList<KoganListing> l) => PollProcessingListingsAsync(a, l);
-    public Task RemoveListingRows(KoganAccount a, IList<KoganListing> l, KoganRunResult r) => RemoveListingRowsAsync(a, l, r);
-    public static void LinkRow(KoganAccount a, KoganListing l, ProductReadDetail d) => LinkListingRow(a, l, d);
-    public Task FailListing(KoganAccount a, KoganListing l, string e) => FailListingAsync(a, l, e);
-    public Task ApplyTaskResult(KoganAccount a, IList<KoganListing> l, KoganResponse<KoganEnvelope<ProductEditResponse>> t, KoganRunResult r) =>
-        ApplyTaskResultAsync(a, l, t, "task-1", r);
+    public new Task RefreshListingRowsAsync(KoganAccount account, IList<KoganListing> listings, KoganRunResult result) =>
+        base.RefreshListingRowsAsync(account, listings, result);
+    public new Task PollProcessingListingsAsync(KoganAccount account, IList<KoganListing> listings) =>
+        base.PollProcessingListingsAsync(account, listings);
+    public new Task RemoveListingRowsAsync(KoganAccount account, IList<KoganListing> listings, KoganRunResult result) =>
+        base.RemoveListingRowsAsync(account, listings, result);
+    public static new void LinkListingRow(KoganAccount account, KoganListing row, ProductReadDetail detail) =>
+        KoganManager.LinkListingRow(account, row, detail);
+    public Task FailListingAsync(KoganAccount account, KoganListing listing, string error) =>
+        base.FailListingAsync(account, listing, error);
+    public Task ApplyTaskResultAsync(KoganAccount account, IList<KoganListing> listings,
+        KoganResponse<KoganEnvelope<ProductEditResponse>> response, KoganRunResult result) =>
+        base.ApplyTaskResultAsync(account, listings, response, "task-1", result);
 }

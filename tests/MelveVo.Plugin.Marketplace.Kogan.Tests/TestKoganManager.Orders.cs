@@ -4,7 +4,8 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Tests;
 
 public partial class TestKoganManager
 {
-    public Task ImportAccountOrders(KoganAccount a, ISet<string> c, KoganRunResult r) => ImportAccountOrdersAsync(a, c, r);
+    public new Task ImportAccountOrdersAsync(KoganAccount account, ISet<string> servedCurrencies, KoganRunResult result) =>
+        base.ImportAccountOrdersAsync(account, servedCurrencies, result);
 
-    public Task SendCancellations(KoganAccount a) => SendCancellationsAsync(a);
+    public new Task SendCancellationsAsync(KoganAccount account) => base.SendCancellationsAsync(account);
 }
