@@ -300,6 +300,7 @@ public partial class KoganManager
 
         address.FirstName = KoganDefaults.PiiRemovedText;
         address.LastName = KoganDefaults.PiiRemovedText;
+        address.Email = null;
         address.Address1 = KoganDefaults.PiiRemovedText;
         address.Address2 = null;
         address.Company = null;

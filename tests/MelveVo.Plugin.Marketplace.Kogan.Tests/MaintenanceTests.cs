@@ -39,7 +39,7 @@ public class MaintenanceTests
         foreach (var id in new[] { old.BillingAddressId, old.ShippingAddressId.Value })
         {
             var address = await host.Repo<Address>().GetByIdAsync(id);
-            Assert.Equal(("[removed]", "[removed]", "[removed]", null), (address.FirstName, address.LastName, address.Address1, address.PhoneNumber));
+            Assert.Equal(("[removed]", "[removed]", "[removed]", null, null), (address.FirstName, address.LastName, address.Address1, address.PhoneNumber, address.Email));
         }
         Assert.NotNull(OrderFlow.Record(host, "KO-1001").PiiDeletedOnUtc);
         var recent = await OrderFlow.OrderAsync(host, "KO-1003");
