@@ -29,9 +29,13 @@ public partial class KoganManager
                     if (IsFinalTaskResponse(taskResponse))
                         response = taskResponse;
                     else
+                    {
+                        result.Skipped += chunk.Length;
                         await _logService.LogAsync(account, KoganLogType.Listing, KoganLogLevel.Warning,
                             $"Delisting of {chunk.Length} listing(s) did not finish; Kogan task {taskId} may still be processing.",
                             response.FormatDetails(), 0, 0, taskId);
+                        continue;
+                    }
                 }
             }
 

@@ -3,9 +3,12 @@ using KoganApiStub::KoganApi;
 using StubApi = KoganApiStub::MelveVo.Plugin.Marketplace.Kogan.Api;
 using MelveVo.Plugin.Marketplace.Kogan.Api;
 using MelveVo.Plugin.Marketplace.Kogan.Domain;
+using MelveVo.Plugin.Marketplace.Kogan.Logger;
 using MelveVo.Plugin.Marketplace.Kogan.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
 using Nop.Hosting;
+using Nop.Services.Configuration;
 using Nop.Services.ScheduleTasks;
 using Xunit;
 
@@ -167,7 +170,13 @@ public class ListingTests
         await using var host = await TestHost.StartAsync();
         var account = await host.CreateAccountAsync();
         var listing = (await Listed.UploadAsync(host, account, await host.AddProductAsync("D-1"))).Single();
+        var listedStatus = listing.Status;
         var result = new KoganRunResult();
+
+        //Kogan still processing the delist task when the wait ends: the listing stays as it was for a later run
+        var unfinished = new UnfinishedTaskClient(host.Get<FNSLogger>(), host.Get<IHttpClientFactory>().CreateClient(), host.Get<ISettingService>());
+        await ActivatorUtilities.CreateInstance<TestKoganManager>(host.Services, unfinished).RemoveListingRowsAsync(account, [listing], result);
+        Assert.Equal((0, 1, listedStatus), (result.Succeeded, result.Skipped, listing.Status));
 
         await host.Manager().RemoveListingRowsAsync(account, [listing], result);
 
@@ -175,6 +184,14 @@ public class ListingTests
         var onKogan = Listed.OnKogan(host, "D-1");
         Assert.Equal(0, onKogan.Stock);
         Assert.False(onKogan.OfferData.ContainsKey(account.CurrencyCode));
+    }
+
+    /// <summary>Kogan's answer for a task still processing when the wait ends</summary>
+    private sealed class UnfinishedTaskClient(FNSLogger logger, HttpClient httpClient, ISettingService settingService)
+        : KoganHttpClient(logger, httpClient, settingService)
+    {
+        public override Task<KoganResponse<KoganEnvelope<ProductEditResponse>>> WaitForTaskAsync(KoganAccount account, string taskId, TimeSpan? maxWait = null) =>
+            Task.FromResult(new KoganResponse<KoganEnvelope<ProductEditResponse>> { IsSuccess = true, StatusCode = 200, Data = new() { Status = KoganDefaults.StatusPending } });
     }
 
     [Fact]
