@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services {
 
             foreach (var line in lines)
             {
-                var priceInclTaxNorm = await NormalizePriceAsync(line.UnitPrice);
+                var priceInclTaxNorm = await NormalizePriceAsync(line.UnitPrice / currencyRate);
                 var (product, combination) = await FindOrderItemProductAsync(account, line, priceInclTaxNorm);
                 if (product == null)
                     return await SaveOrderRecordAsync(account, record, koganOrder, KoganOrderImportStatus.Skipped, 0, KoganShipmentStatus.NotRequired, "Matching Nop product/variant not found for SKU " + line.SellerSku);
@@ -64,10 +64,10 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services {
             foreach (var (line, product, combination) in products)
             {
                 var quantity = line.Quantity - cancelled.GetValueOrDefault(line.Id.Trim());
-                var priceInclTax = line.UnitPrice * quantity;
+                var priceInclTax = line.UnitPrice / currencyRate * quantity;
                 var (priceExclTax, taxRate) = await GetAmountExclTaxAsync(product, priceInclTax, customer);
 
-                var (unitExcl, _) = await GetAmountExclTaxAsync(product, line.UnitPrice, customer);
+                var (unitExcl, _) = await GetAmountExclTaxAsync(product, line.UnitPrice / currencyRate, customer);
                 var baseExclTax = unitExcl;
 
                 items.Add((line, product, combination, quantity, priceInclTax, priceExclTax, baseExclTax));
@@ -78,7 +78,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services {
                     taxRates[taxRate] = taxRates.GetValueOrDefault(taxRate) + tax;
             }
 
-            var shippingInclTax = koganOrder.TotalShippingPrice ?? decimal.Zero;
+            var shippingInclTax = (koganOrder.TotalShippingPrice ?? decimal.Zero) / currencyRate;
             var shippingExclTax = shippingInclTax;
             if (shippingInclTax > decimal.Zero && _taxSettings.ShippingIsTaxable)
             {
@@ -197,8 +197,8 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services {
                 await AddOrderNoteAsync(order.Id, "Kogan.com private notes: " + koganOrder.PrivateNotes.Trim());
             if (currency == null)
                 await AddOrderNoteAsync(order.Id, "Kogan.com used the " + currencyCode + " currency which does not exist in Nop. The store primary currency was used instead; please check currency rates.");
-            if (koganOrder.TotalPrice != null && Math.Abs(koganOrder.TotalPrice.Value - orderTotal) > 0.01m)
-                await AddOrderNoteAsync(order.Id, string.Format(CultureInfo.InvariantCulture, "Kogan.com total ({0:N2}) differs from calculated total ({1:N2} {2}).", koganOrder.TotalPrice.Value, orderTotal, currencyCode));
+            if (koganOrder.TotalPrice != null && Math.Abs(koganOrder.TotalPrice.Value - orderTotal * currencyRate) > 0.01m)
+                await AddOrderNoteAsync(order.Id, string.Format(CultureInfo.InvariantCulture, "Kogan.com total ({0:N2}) differs from calculated total ({1:N2} {2}).", koganOrder.TotalPrice.Value, orderTotal * currencyRate, currencyCode));
             foreach (var note in notes)
                 await AddOrderNoteAsync(order.Id, note);
 
@@ -214,7 +214,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services {
                     OrderItemGuid = Guid.NewGuid(),
                     OrderId = order.Id,
                     ProductId = product.Id,
-                    UnitPriceInclTax = await NormalizePriceAsync(line.UnitPrice),
+                    UnitPriceInclTax = await NormalizePriceAsync(line.UnitPrice / currencyRate),
                     UnitPriceExclTax = await NormalizePriceAsync(baseExclTax),
                     PriceInclTax = await NormalizePriceAsync(priceInclTax),
                     PriceExclTax = await NormalizePriceAsync(priceExclTax),

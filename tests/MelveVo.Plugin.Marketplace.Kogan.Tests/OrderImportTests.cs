@@ -128,6 +128,23 @@ public class OrderImportTests
     }
 
     [Fact]
+    public async Task ImportOrders_StoresAmountsOfAnotherCurrencyInThePrimaryCurrency()
+    {
+        await using var host = await TestHost.StartAsync();
+        var account = await host.CreateAccountAsync(a => a.CurrencyCode = KoganDefaults.Stores[1].CurrencyCode);
+        await host.AddProductAsync("SKU-RED");
+        OrderFlow.KoganOrder(host, "KO-1002").OrderStatus = KoganDefaults.OrderStatusReleasedForShipment;
+
+        await OrderFlow.ImportAsync(host, account);
+
+        //3 x 29.90 in the Kogan store's currency at a rate of 0.5 to the primary currency
+        var order = await OrderFlow.OrderAsync(host, "KO-1002");
+        Assert.Equal((179.40m, 0.5m), (order.OrderTotal, order.CurrencyRate));
+        Assert.Equal(59.80m, OrderFlow.Items(host, order.Id).Single().UnitPriceInclTax);
+        Assert.DoesNotContain(OrderFlow.Notes(host, order.Id), note => note.Contains("differs"));
+    }
+
+    [Fact]
     public async Task ImportOrders_OrdersOnlyOpenQuantitiesAndRecordsDispatchedAsSent()
     {
         await using var host = await TestHost.StartAsync();
