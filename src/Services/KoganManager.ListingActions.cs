@@ -130,7 +130,7 @@ public partial class KoganManager
             return (0, 0, 0, licenseError);
         }
 
-        if (!await a.WaitAsync(KoganDefaults.ManualRunWait))
+        if (!await _linkingLock.WaitAsync(KoganDefaults.ManualRunWait))
         {
             return (0, 0, 0, "Jiný job obchodu právě běží. Zkuste to za minutu.");
         }
@@ -248,7 +248,7 @@ public partial class KoganManager
         }
         finally
         {
-            a.Release();
+            _linkingLock.Release();
         }
 
         await _logService.LogAsync(account, KoganLogType.Listing, unknown > 0 ? KoganLogLevel.Warning : KoganLogLevel.Information,

@@ -190,7 +190,7 @@ public partial class KoganManager
     public virtual async Task<KoganRunResult> ImportOrdersAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new KoganRunResult();
-        if (!await c.WaitAsync(waitForRun ? KoganDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _orderImportLock.WaitAsync(waitForRun ? KoganDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -225,7 +225,7 @@ public partial class KoganManager
         }
         finally
         {
-            c.Release();
+            _orderImportLock.Release();
         }
 
         return result;

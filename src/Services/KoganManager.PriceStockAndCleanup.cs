@@ -189,7 +189,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
         public virtual async Task<KoganRunResult> SyncPriceStockAsync(int? accountId = null, bool waitForRun = false)
         {
             var result = new KoganRunResult();
-            if (!await _cycleLock.WaitAsync(waitForRun ? KoganDefaults.ManualRunWait : TimeSpan.Zero))
+            if (!await _priceStockCycleLock.WaitAsync(waitForRun ? KoganDefaults.ManualRunWait : TimeSpan.Zero))
             {
                 result.IsBusy = true;
                 return result;
@@ -223,7 +223,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
             }
             finally
             {
-                _cycleLock.Release();
+                _priceStockCycleLock.Release();
             }
 
             return result;

@@ -15,10 +15,10 @@ public partial class KoganManager
 {
     #region Fields
 
-    private static readonly SemaphoreSlim c = new(1, 1);
+    private static readonly SemaphoreSlim _orderImportLock = new(1, 1);
     private static readonly ConcurrentDictionary<int, bool> ReducedBatchAccounts = new();
-    private static readonly SemaphoreSlim a = new(1, 1);
-    private static readonly SemaphoreSlim _cycleLock = new(1, 1);
+    private static readonly SemaphoreSlim _linkingLock = new(1, 1);
+    private static readonly SemaphoreSlim _priceStockCycleLock = new(1, 1);
     private static readonly ConcurrentDictionary<int, DateTime> LastCurrencyWarningAt = new();
     private static readonly SemaphoreSlim _shipmentCycleLock = new(1, 1);
 
@@ -45,7 +45,7 @@ public partial class KoganManager
         var listings = loaded.Where(listing => listing.Exists && listing.Status is KoganListingStatus.Submitted or KoganListingStatus.Active or KoganListingStatus.Inactive)
             .Take(KoganDefaults.MaxRowsPerAdminRequest).ToList();
         result.Skipped = listingIds.Count - listings.Count;
-        if (!await _cycleLock.WaitAsync(KoganDefaults.ManualRunWait))
+        if (!await _priceStockCycleLock.WaitAsync(KoganDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -65,7 +65,7 @@ public partial class KoganManager
         }
         finally
         {
-            _cycleLock.Release();
+            _priceStockCycleLock.Release();
         }
 
         return result;
