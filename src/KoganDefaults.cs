@@ -688,7 +688,7 @@ public class KoganDefaults
     /// <summary>
     /// Path of the plugin's admin views that the host renders from the plugin folder
     /// </summary>
-    public static string StorefrontViewPath => "~/Plugins/MelveVo.Kogan/Views/";
+    public static string AdminViewPath => "~/Plugins/MelveVo.Kogan/Views/";
 
     /// <summary>
     /// Path of the view of the Kogan panel on the product edit page

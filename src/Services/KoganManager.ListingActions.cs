@@ -142,10 +142,10 @@ public partial class KoganManager
         string? error = null;
         try
         {
-            string? offset = null;
+            string? cursor = null;
             for (var page = 1; page <= KoganDefaults.MaxLinkPagesPerClick; page++)
             {
-                var response = await _koganHttpClient.GetProductsAsync(account, includeListingDetails: true, size: 200, cursor: offset);
+                var response = await _koganHttpClient.GetProductsAsync(account, includeListingDetails: true, size: 200, cursor: cursor);
                 if (!response.IsSuccess)
                 {
                     error = response.Error;
@@ -169,16 +169,16 @@ public partial class KoganManager
                         continue;
                     }
 
-                    if (rowsBySku.TryGetValue(sku, out var belowHandledRow))
+                    if (rowsBySku.TryGetValue(sku, out var knownRow))
                     {
-                        if (belowHandledRow.Exists)
+                        if (knownRow.Exists)
                         {
                             already++;
                         }
                         else
                         {
-                            LinkListingRow(account, belowHandledRow, detail);
-                            await _listingService.UpdateListingAsync(belowHandledRow);
+                            LinkListingRow(account, knownRow, detail);
+                            await _listingService.UpdateListingAsync(knownRow);
                             linked++;
                         }
 
@@ -234,8 +234,8 @@ public partial class KoganManager
                     linked++;
                 }
 
-                offset = KoganHttpClient.GetQueryValue(response.Data.Body?.Next, "cursor");
-                if (string.IsNullOrEmpty(offset))
+                cursor = KoganHttpClient.GetQueryValue(response.Data.Body?.Next, "cursor");
+                if (string.IsNullOrEmpty(cursor))
                 {
                     break;
                 }

@@ -225,7 +225,7 @@ public partial class KoganManager
     /// <param name="result">Aggregate result</param>
     protected virtual async Task SubmitBatchAsync(KoganAccount account, IList<PreparedListing> batch, bool isUpdate, bool force, KoganRunResult result)
     {
-        const int RateLimited = 200;
+        const int StatusOk = 200;
 
         var response = isUpdate
             ? await _koganHttpClient.UpdateProductsAsync(account, batch.Select(item => (ProductUpdate)item.Build.Product).ToList(), force)
@@ -236,7 +236,7 @@ public partial class KoganManager
         // The batch was not accepted by Kogan
         if (!response.IsSuccess)
         {
-            if (response.StatusCode == RateLimited)
+            if (response.StatusCode == StatusOk)
                 ReducedBatchAccounts[account.Id] = true;
 
             foreach (var item in batch)

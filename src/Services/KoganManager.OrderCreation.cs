@@ -16,15 +16,15 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services {
             var store = KoganAccountService.GetStore(account);
 
             // ---------- cancellations & dispatch per product line ----------
-            var cancelled = SumByLine((koganOrder.CancelledItems ?? new List<OrderItemCancellation>()).Select(bp => (bp.Id, bp.Quantity)));
-            var dispatched = SumByLine((koganOrder.DispatchedItems ?? new List<DispatchedLine>()).Select(bq => (bq.Id, bq.Quantity)));
+            var cancelled = SumByLine((koganOrder.CancelledItems ?? new List<OrderItemCancellation>()).Select(cancellation => (cancellation.Id, cancellation.Quantity)));
+            var dispatched = SumByLine((koganOrder.DispatchedItems ?? new List<DispatchedLine>()).Select(dispatch => (dispatch.Id, dispatch.Quantity)));
 
             // All product lines (including fully cancelled ones, which are stored for reference)
             var allLines = (koganOrder.Items ?? new List<KoganOrderItemDto>())
-                .Where(br => !string.IsNullOrWhiteSpace(br.Id) && br.Quantity > 0).ToList();
+                .Where(item => !string.IsNullOrWhiteSpace(item.Id) && item.Quantity > 0).ToList();
 
             // Lines that were actually sold (not fully cancelled)
-            var lines = allLines.Where(br => cancelled.GetValueOrDefault(br.Id.Trim()) < br.Quantity).ToList();
+            var lines = allLines.Where(item => cancelled.GetValueOrDefault(item.Id.Trim()) < item.Quantity).ToList();
             if (!lines.Any())
                 return await SaveOrderRecordAsync(account, record, koganOrder, KoganOrderImportStatus.Skipped, 0, KoganShipmentStatus.NotRequired, "Order fully cancelled - nothing to import");
 
@@ -251,7 +251,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services {
             }
 
             // Fully cancelled Kogan.com lines kept for reference
-            foreach (var line in allLines.Where(l => cancelled.GetValueOrDefault(l.Id.Trim()) >= l.Quantity))
+            foreach (var line in allLines.Where(item => cancelled.GetValueOrDefault(item.Id.Trim()) >= item.Quantity))
             {
                 await _koganOrderService.InsertItemAsync(new KoganOrderItem
                 {

@@ -54,8 +54,8 @@ public partial class KoganManager
                     item.QuantityDispatched = quantityDispatched;
                     if (item.QuantityDispatched > item.QuantitySent)
                     {
-                        var dispatchedLine = dispatchedLines.LastOrDefault(dispatchedLine =>
-                            string.Equals(dispatchedLine.Id?.Trim(), item.KoganOrderItemId, StringComparison.InvariantCultureIgnoreCase));
+                        var dispatchedLine = dispatchedLines.LastOrDefault(line =>
+                            string.Equals(line.Id?.Trim(), item.KoganOrderItemId, StringComparison.InvariantCultureIgnoreCase));
                         notes.Add($"{item.QuantityDispatched - item.QuantitySent} item(s) of {item.SellerSku} dispatched via {dispatchedLine?.Carrier} with {dispatchedLine?.TrackingNumber}.");
                         item.QuantitySent = item.QuantityDispatched;
                     }

@@ -163,11 +163,11 @@ public partial class KoganManager
             }
         }
 
-        var (allImportedOrderIds, closedFeedIncomplete) = await ImportClosedOrdersAsync(account, runStartUtc, result);
+        var (closedOrderIds, closedFeedIncomplete) = await ImportClosedOrdersAsync(account, runStartUtc, result);
         if (closedFeedIncomplete)
             complete = false;
 
-        await WarnMissingOrdersAsync(account, allImportedOrderIds);
+        await WarnMissingOrdersAsync(account, closedOrderIds);
 
         await SendCancellationsAsync(account);
 

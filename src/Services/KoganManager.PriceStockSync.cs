@@ -46,11 +46,11 @@ public partial class KoganManager
 
             var productsById = (await _productService.GetProductsByIdsAsync(
                 [.. page.Select(listing => listing.ProductId).Distinct()])).ToDictionary(product => product.Id);
-            var combinationIndex = page.Where(listing => listing.CombinationId > 0)
+            var combinationIds = page.Where(listing => listing.CombinationId > 0)
                 .Select(listing => listing.CombinationId).Distinct().ToArray();
-            var combinationsById = combinationIndex.Any()
+            var combinationsById = combinationIds.Any()
                 ? (await _productAttributeCombinationRepository.Table
-                    .Where(combination => combinationIndex.Contains(combination.Id))
+                    .Where(combination => combinationIds.Contains(combination.Id))
                     .ToListAsync()).ToDictionary(combination => combination.Id)
                 : [];
 

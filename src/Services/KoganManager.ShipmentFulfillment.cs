@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services;
 
 public partial class KoganManager
 {
-    public async Task<(int sentCount, string pendingTaskId)> SendShipmentsAsync(KoganOrder record, KoganAccount account)
+    public async Task<(int sentCount, string error)> SendShipmentsAsync(KoganOrder record, KoganAccount account)
     {
         var order = await _orderService.GetOrderByIdAsync(record.OrderId);
         if (order == null || order.Deleted || order.OrderStatus == OrderStatus.Cancelled)

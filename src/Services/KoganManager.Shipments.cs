@@ -277,9 +277,9 @@ public partial class KoganManager
         };
     }
 
-    internal static string GetProductLabel(KoganListing other)
+    internal static string GetProductLabel(KoganListing listing)
     {
-        return $"product {other.ProductId}" + (other.CombinationId > 0 ? $", option {other.CombinationId}" : string.Empty);
+        return $"product {listing.ProductId}" + (listing.CombinationId > 0 ? $", option {listing.CombinationId}" : string.Empty);
     }
 
     private static string? ValidateSkuLength(string? sku, KoganAccount account)

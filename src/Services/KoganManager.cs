@@ -342,16 +342,16 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
             var page = 1;
             while (page <= KoganDefaults.MaxCategoryPages)
             {
-                var category = await _koganHttpClient.GetCategoriesAsync(account, store.StoreCode, false, page);
-                if (!category.IsSuccess)
+                var pageResponse = await _koganHttpClient.GetCategoriesAsync(account, store.StoreCode, false, page);
+                if (!pageResponse.IsSuccess)
                 {
                     await _logService.LogAsync(account, KoganLogType.Catalog, KoganLogLevel.Error,
-                        $"Kogan categories for {store.CountryName} page {page} were not read: {category.Error}", KoganLogService.Truncate(category.FormatDetails(), 20000));
-                    return (null, category.Error);
+                        $"Kogan categories for {store.CountryName} page {page} were not read: {pageResponse.Error}", KoganLogService.Truncate(pageResponse.FormatDetails(), 20000));
+                    return (null, pageResponse.Error);
                 }
 
-                categories.AddRange(category.Data.Body?.Results?.Select(ToCategoryInfo).Where(item => item != null) ?? Enumerable.Empty<KoganCategoryInfo>());
-                if (string.IsNullOrWhiteSpace(category.Data.Body?.Next))
+                categories.AddRange(pageResponse.Data.Body?.Results?.Select(ToCategoryInfo).Where(item => item != null) ?? Enumerable.Empty<KoganCategoryInfo>());
+                if (string.IsNullOrWhiteSpace(pageResponse.Data.Body?.Next))
                     break;
                 page++;
             }

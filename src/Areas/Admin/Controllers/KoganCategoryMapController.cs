@@ -46,7 +46,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Areas.Admin.Controllers
             var model = new CategoryMapSearchModel();
             model.SetGridPageSize();
             model.AccountId = await _modelFactory.PrepareAccountsAsync(model.AvailableAccounts, accountId);
-            return View(KoganDefaults.StorefrontViewPath + "category-map.cshtml", model);
+            return View(KoganDefaults.AdminViewPath + "category-map.cshtml", model);
         }
 
         [HttpPost]
