@@ -227,9 +227,7 @@ public class KoganListingBuilder
             return null;
 
         var digits = new string(gtin.Where(character => !char.IsWhiteSpace(character) && character != '-').ToArray());
-        var length = digits.Length;
-
-        if (length is not (8 or 12 or 13 or 14) || !digits.All(char.IsDigit))
+        if (digits.Length is not (8 or 12 or 13 or 14) || !digits.All(char.IsDigit))
             return null;
 
         return digits;

@@ -96,8 +96,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
             if (cachedCategories != null)
                 return (cachedCategories, null);
 
-            var (receivedCategories, warning) = await ReadCategoriesAsync(account, store);
-            var categories = receivedCategories;
+            var (categories, warning) = await ReadCategoriesAsync(account, store);
             if (categories == null)
                 return ([], warning);
 

@@ -2,6 +2,7 @@ using MelveVo.Plugin.Marketplace.Kogan.Api;
 using MelveVo.Plugin.Marketplace.Kogan.Domain;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
+using System.Globalization;
 
 namespace MelveVo.Plugin.Marketplace.Kogan.Services;
 
@@ -145,7 +146,7 @@ public partial class KoganManager
             string? cursor = null;
             for (var page = 1; page <= KoganDefaults.MaxLinkPagesPerClick; page++)
             {
-                var response = await _koganHttpClient.GetProductsAsync(account, includeListingDetails: true, size: 200, cursor: cursor);
+                var response = await _koganHttpClient.GetProductsAsync(account, includeListingDetails: true, size: KoganDefaults.ProductsPageSize, cursor: cursor);
                 if (!response.IsSuccess)
                 {
                     error = response.Error;
@@ -261,8 +262,8 @@ public partial class KoganManager
 
     protected static DateTime? ParseDate(string? value)
     {
-        return DateTimeOffset.TryParse(value, global::System.Globalization.CultureInfo.InvariantCulture,
-            global::System.Globalization.DateTimeStyles.AssumeUniversal, out var date) ? date.UtcDateTime : null;
+        return DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture,
+            DateTimeStyles.AssumeUniversal, out var date) ? date.UtcDateTime : null;
     }
 
     protected static bool IsValidOrderProduct(Product product)

@@ -49,7 +49,7 @@ public partial class KoganManager
 
         foreach (var chunk in listings.Chunk(KoganDefaults.ProductLookupBatchSize))
         {
-            var response = await _koganHttpClient.GetProductsAsync(account, chunk.Select(listing => listing.Sku).ToList(), null, 200, true);
+            var response = await _koganHttpClient.GetProductsAsync(account, chunk.Select(listing => listing.Sku).ToList(), null, KoganDefaults.ProductsPageSize, true);
             if (!response.IsSuccess)
             {
                 // The listings could not be verified against Kogan

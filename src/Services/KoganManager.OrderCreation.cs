@@ -67,8 +67,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services {
                 var priceInclTax = line.UnitPrice / currencyRate * quantity;
                 var (priceExclTax, taxRate) = await GetAmountExclTaxAsync(product, priceInclTax, customer);
 
-                var (unitExcl, _) = await GetAmountExclTaxAsync(product, line.UnitPrice / currencyRate, customer);
-                var baseExclTax = unitExcl;
+                var (baseExclTax, _) = await GetAmountExclTaxAsync(product, line.UnitPrice / currencyRate, customer);
 
                 items.Add((line, product, combination, quantity, priceInclTax, priceExclTax, baseExclTax));
                 itemTaxRates.Add(taxRate);
@@ -239,7 +238,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services {
                     KoganOrderId = record.Id,
                     KoganOrderItemId = CommonHelper.EnsureMaximumLength(line.Id.Trim(), 50),
                     OrderItemId = orderItem.Id,
-                    SellerSku = CommonHelper.EnsureMaximumLength(line.SellerSku?.Trim(), 45),
+                    SellerSku = CommonHelper.EnsureMaximumLength(line.SellerSku?.Trim(), KoganDefaults.MaxSkuLength),
                     Quantity = line.Quantity,
                     UnitPrice = line.UnitPrice,
                     QuantityDispatched = quantityDispatched,
@@ -257,7 +256,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services {
                 {
                     KoganOrderId = record.Id,
                     KoganOrderItemId = CommonHelper.EnsureMaximumLength(line.Id.Trim(), 50),
-                    SellerSku = CommonHelper.EnsureMaximumLength(line.SellerSku?.Trim(), 45),
+                    SellerSku = CommonHelper.EnsureMaximumLength(line.SellerSku?.Trim(), KoganDefaults.MaxSkuLength),
                     Quantity = line.Quantity,
                     UnitPrice = line.UnitPrice,
                     QuantityCancelled = cancelled.GetValueOrDefault(line.Id.Trim())

@@ -26,7 +26,6 @@ using Nop.Services.Security;
 using Nop.Services.Shipping;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
-using System.Collections.Concurrent;
 using System.Text.Json;
 
 namespace MelveVo.Plugin.Marketplace.Kogan.Services
@@ -71,7 +70,6 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
         protected readonly KoganLogService _logService;
         protected readonly KoganOrderService _koganOrderService;
         private static readonly SemaphoreSlim _manualRunSemaphore = new(1, 1);
-        private static readonly ConcurrentDictionary<int, bool> _statusWorkers = new();
         protected readonly TestDataPlugin _vsn;
 
         #endregion
@@ -330,8 +328,7 @@ namespace MelveVo.Plugin.Marketplace.Kogan.Services
                 return (loaded, null);
             }
 
-            var statusCode = first.StatusCode;
-            if (statusCode is > 0 and < 500)
+            if (first.StatusCode is > 0 and < 500)
             {
                 await _logService.LogAsync(account, KoganLogType.Catalog, KoganLogLevel.Error,
                     $"Kogan categories for {store.CountryName} were not read: {first.Error}", KoganLogService.Truncate(first.FormatDetails(), 20000));
